@@ -1,0 +1,7 @@
+namespace Portal.State;
+
+public enum ChatCommandPurpose
+{
+    Chat,
+    Roster,
+}

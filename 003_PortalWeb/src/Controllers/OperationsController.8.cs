@@ -1,0 +1,128 @@
+using System;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
+using Portal.Domain.Entities;
+using Portal.Infrastructure.Data;
+using Portal.Web.Models.Operations;
+
+namespace Portal.Web.Controllers
+{
+    [Authorize(Roles = "OutletUser")]
+    public partial class OperationsController : Controller
+    {
+        /// <summary>
+        /// Builds the item list and the other active outlets in the same group, excluding this
+        /// outlet; names come out as brand plus size, e.g. "Brand 750ml".
+        /// </summary>
+        private async Task LoadPurchaseLookupsAsync(int outletId, int groupId)
+        {
+            ViewBag.Items = await _db.OutletItems
+                .Where(oi => oi.OutletID == outletId)
+                .Include(oi => oi.Item).ThenInclude(i => i.Brand)
+                .OrderBy(oi => oi.ItemPosition)
+                .Select(oi => new { ItemID = oi.ItemID, Name = oi.Item.Brand.BrandName + " " + oi.Item.BottleMl + "ml" })
+                .ToListAsync();
+
+            ViewBag.RelatedOutlets = await _db.Outlets
+                .Where(o => o.GroupID == groupId && o.OutletID != outletId && o.IsActive)
+                .OrderBy(o => o.OutletName)
+                .Select(o => new { o.OutletID, o.OutletName })
+                .ToListAsync();
+        }
+
+        [HttpGet]
+        public async Task<IActionResult> Purchase()
+        {
+            ViewData["Title"] = "Purchase Entry";
+            ViewData["ActiveNav"] = "Purchase";
+
+            var currentUser = await _users.GetUserAsync(User);
+            // Accounts in the role but without an outlet are sent home rather than shown an empty
+            // form.
+            if (currentUser is null || currentUser.OutletID is null)
+            {
+                TempData["ErrorMessage"] = "Purchase Entry is only accessible to Outlet User accounts with an assigned outlet.";
+                return RedirectToAction(nameof(HomeController.Index), "Home");
+            }
+
+            var outletId = currentUser.OutletID.Value;
+
+            var outletItems = await _db.OutletItems
+                .Include(oi => oi.Item).ThenInclude(i => i.Brand)
+                .Where(oi => oi.OutletID == outletId)
+                .OrderBy(oi => oi.ItemPosition)
+                .Select(oi => new { ItemID = oi.ItemID, Name = oi.Item.Brand.BrandName + " " + oi.Item.BottleMl + "ml" })
+                .ToListAsync();
+
+            ViewBag.Items = outletItems;
+
+            var model = new PurchaseViewModel
+            {
+                OutletID = outletId,
+                GroupID = currentUser.GroupID,
+                PurchaseDate = DateTime.Today
+            };
+            return View(model);
+        }
+
+        [HttpPost]
+        [ValidateAntiForgeryToken]
+        public async Task<IActionResult> Purchase(PurchaseViewModel model)
+        {
+            ViewData["Title"] = "Purchase Entry";
+            ViewData["ActiveNav"] = "Purchase";
+
+            var currentUser = await _users.GetUserAsync(User);
+            if (currentUser is null || currentUser.OutletID is null)
+            {
+                TempData["ErrorMessage"] = "Purchase Entry is only accessible to Outlet User accounts with an assigned outlet.";
+                return RedirectToAction(nameof(HomeController.Index), "Home");
+            }
+
+            // The posted OutletID and GroupID are overwritten from the signed-in account, so a
+            // user can only ever record against their own outlet whatever the form submits.
+            model.OutletID = currentUser.OutletID.Value;
+            model.GroupID = currentUser.GroupID;
+
+            // Both checks run before the ModelState test so every error shows together; a locked
+            // date and a duplicate bill can be reported at once.
+            if (!await _validator.CanBackdateAsync(model.OutletID, model.PurchaseDate))
+            {
+                ModelState.AddModelError(nameof(model.PurchaseDate), "Backdate editing is locked for this purchase date.");
+            }
+
+            // A null bill number skips the duplicate check, so several bills without a number may
+            // share a date; the check is per outlet and per date only.
+            if (model.BillNumber is not null &&
+                await _validator.IsDuplicateBillNoAsync(model.OutletID, model.BillNumber, model.PurchaseDate))
+            {
+                ModelState.AddModelError(nameof(model.BillNumber), "This bill number already exists for the selected date.");
+            }
+
+            // On failure the item list is reloaded because ViewBag does not survive the post; the
+            // view needs the same outlet items in ItemPosition order as the GET.
+            if (!ModelState.IsValid)
+            {
+                // Validation failed — refresh items so the form can be re-rendered.
+                var outletItems = await _db.OutletItems
+                    .Include(oi => oi.Item).ThenInclude(i => i.Brand)
+                    .Where(oi => oi.OutletID == model.OutletID)
+                    .OrderBy(oi => oi.ItemPosition)
+                    .Select(oi => new { ItemID = oi.ItemID, Name = oi.Item.Brand.BrandName + " " + oi.Item.BottleMl + "ml" })
+                    .ToListAsync();
+                ViewBag.Items = outletItems;
+                return View(model);
+            }
+
+            var resultId = await _purchase.RecordPurchaseAsync(model);
+            TempData["SuccessMessage"] = $"Purchase #{resultId} recorded and posted to inventory.";
+            // Redirecting after a successful save sends the browser a GET, so refreshing the page
+            // does not post the same purchase a second time.
+            return RedirectToAction(nameof(Purchase));
+        }
+    }
+}
