@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.EntityFrameworkCore;
 using Portal.Domain.Entities;
-using Portal.Web.Data;
+using Portal.Infrastructure.Data;
 using Portal.Web.Models.Operations;
 
 namespace Portal.Web.Controllers
@@ -45,7 +45,7 @@ namespace Portal.Web.Controllers
             // whole page is marked closed.
             foreach (var oi in outletItems)
             {
-                var defaults = await GetOrBuildDailySheetDefaultsAsync(outletId, oi.ItemID, entryDate);
+                var defaults = await GetDailySheetDefaults(outletId, oi.ItemID, entryDate);
                 if (defaults.IsClosed)
                     isClosed = true;
 
@@ -134,7 +134,7 @@ namespace Portal.Web.Controllers
             // is saved.
             if (sheet == null)
             {
-                var defaults = await GetOrBuildDailySheetDefaultsAsync(outletId, model.ItemID, model.TransferDate.Date);
+                var defaults = await GetDailySheetDefaults(outletId, model.ItemID, model.TransferDate.Date);
                 var newAddQty = defaults.AddQty + (model.Direction == "In" ? model.Qty : 0);
                 var newLessQty = defaults.LessQty + (model.Direction == "Out" ? model.Qty : 0);
                 // This uses the same total and closing formulas as the update branch, so new and

@@ -1,7 +1,6 @@
-using Portal.Application.Common.Interfaces;
-using Portal.Application.Common.Models;
+using Portal.Application.Interfaces;
+using Portal.Application.Models;
 using Portal.Domain.Entities;
-using Portal.Domain.Enums;
 using Portal.Infrastructure.Data;
 using Portal.Web.Models.Operations;
 using Microsoft.AspNetCore.Authorization;

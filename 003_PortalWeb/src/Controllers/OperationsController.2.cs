@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Portal.Domain.Entities;
@@ -9,6 +10,56 @@ namespace Portal.Web.Controllers;
 
 public partial class OperationsController : Controller
 {
+    private readonly AppDbContext _db;
+    private readonly UserManager<AppUser> _users;
+
+    public OperationsController(AppDbContext db, UserManager<AppUser> users)
+    {
+        _db = db;
+        _users = users;
+    }
+
+    // ── GET /Operations/CashEntry ─────────────────────────────────────────
+    [HttpGet]
+    public async Task<IActionResult> CashEntry(DateTime? date)
+    {
+        ViewData["Title"] = "Cash Entry";
+        ViewData["ActiveNav"] = "CashEntry";
+
+        var user = await _users.GetUserAsync(User);
+        if (user?.OutletID is null)
+        {
+            TempData["ErrorMessage"] = "Cash Entry is only accessible to Outlet User accounts with an assigned outlet.";
+            return RedirectToAction("Index", "Home");
+        }
+
+        var outletId = user.OutletID.Value;
+        var today = (date ?? DateTime.Today).Date;
+
+        var salesToday = (await _db.DailySheets
+            .Where(ds => ds.OutletID == outletId && ds.EntryDate == today)
+            .Select(ds => ds.RetailSaleAmount)
+            .ToListAsync()).Sum();
+
+        var existing = await _db.CashEntries
+            .FirstOrDefaultAsync(c => c.OutletID == outletId && c.EntryDate == today);
+
+        var viewModel = new CashEntryViewModel
+        {
+            OutletID = outletId,
+            GroupID = user.GroupID,
+            EntryDate = today,
+            RetailSalesToday = salesToday,
+            OpeningCash = existing?.OpeningCash ?? 0,
+            CashDeposited = existing?.CashDeposited ?? 0,
+            Expenses = existing?.Expenses ?? 0,
+            ClosingCash = existing?.ClosingCash ?? 0,
+            Remarks = existing?.Remarks ?? string.Empty
+        };
+
+        return View(viewModel);
+    }
+
     [HttpPost]
     [ValidateAntiForgeryToken]
     public async Task<IActionResult> CashEntry(CashEntryViewModel model)
@@ -91,7 +142,7 @@ public partial class OperationsController : Controller
 
             if (ds is null)
             {
-                var defaults = await GetOrBuildDailySheetDefaultsAsync(outletId, oi.ItemID, entryDate.Date);
+                var defaults = await GetDailySheetDefaults(outletId, oi.ItemID, entryDate.Date);
                 // Only sheets missing for this date are built from defaults. Total is opening plus
                 // purchase plus additions less deductions, and closing is Total less wholesale and
                 // retail quantities, e.g. 10 + 5 + 2 - 1 = 16, then 16 - 3 - 4 = 9.

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Portal.Domain.Entities;
 using Portal.Web.Models.Operations;
-using Portal.Web.Services.Interfaces;
 
 namespace Portal.Web.Controllers
 {
@@ -41,7 +40,7 @@ namespace Portal.Web.Controllers
             foreach (var oi in items)
             {
                 // One lookup per item, run one after another.
-                var defaults = await GetOrBuildDailySheetDefaultsAsync(outletId, oi.ItemID, entryDate);
+                var defaults = await GetDailySheetDefaults(outletId, oi.ItemID, entryDate);
                 if (!defaults.IsClosed) isClosed = false;
 
                 rows.Add(new ClosingEntryRow

@@ -88,5 +88,21 @@ namespace Portal.Web.Controllers
                 AROED = itemInfo?.AROED ?? 0
             };
         }
+
+        public class DailySheetDefaults
+        {
+            public int ID { get; set; }
+            public bool IsClosed { get; set; }
+            public decimal OBStock { get; set; }
+            public decimal PurchaseQty { get; set; }
+            public decimal AddQty { get; set; }
+            public decimal LessQty { get; set; }
+            public decimal WholesaleQty { get; set; }
+            public decimal WholesaleRate { get; set; }
+            public decimal RetailSaleQty { get; set; }
+            public decimal RetailRate { get; set; }
+            public decimal PurchaseRate { get; set; }
+            public decimal AROED { get; set; }
+        }
     }
 }

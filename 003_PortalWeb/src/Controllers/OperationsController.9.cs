@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.Rendering;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.AspNetCore.Identity;
 using Portal.Domain.Entities;
@@ -106,5 +107,21 @@ public partial class OperationsController : Controller
             OutletID = outletId,
             GroupID  = user.GroupID
         });
+    }
+
+    private async Task LoadStockTransferLookups(int outletId, int groupId)
+    {
+        ViewBag.AvailableItems = await _db.OutletItems
+            .Where(oi => oi.OutletID == outletId)
+            .Include(oi => oi.Item)!.ThenInclude(i => i!.Brand)
+            .OrderBy(oi => oi.Item.Brand.BrandName).ThenBy(oi => oi.Item.BottleMl)
+            .Select(oi => new SelectListItem(oi.Item.Brand.BrandName + " " + oi.Item.BottleMl + "ml", oi.ItemID.ToString()))
+            .ToListAsync();
+
+        ViewBag.OtherOutlets = await _db.Outlets
+            .Where(o => o.GroupID == groupId && o.IsActive && o.OutletID != outletId)
+            .OrderBy(o => o.OutletName)
+            .Select(o => new SelectListItem(o.OutletName, o.OutletID.ToString()))
+            .ToListAsync();
     }
 }

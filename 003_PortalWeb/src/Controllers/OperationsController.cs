@@ -12,15 +12,6 @@ namespace Portal.Web.Controllers;
 [Authorize(Roles = "OutletUser")]
 public class OperationsController : Controller
 {
-    private readonly AppDbContext _db;
-    private readonly UserManager<AppUser> _users;
-
-    public OperationsController(AppDbContext db, UserManager<AppUser> users)
-    {
-        _db = db;
-        _users = users;
-    }
-
     // ── GET /Operations/DailySheet ────────────────────────────────────────
     [HttpGet]
     public async Task<IActionResult> DailySheet(DateTime? date)
@@ -397,47 +388,6 @@ public class OperationsController : Controller
         return RedirectToAction(nameof(ClosingEntry), new { date = entryDate.ToString("yyyy-MM-dd") });
     }
 
-    // ── GET /Operations/CashEntry ─────────────────────────────────────────
-    [HttpGet]
-    public async Task<IActionResult> CashEntry(DateTime? date)
-    {
-        ViewData["Title"] = "Cash Entry";
-        ViewData["ActiveNav"] = "CashEntry";
-
-        var user = await _users.GetUserAsync(User);
-        if (user?.OutletID is null)
-        {
-            TempData["ErrorMessage"] = "Cash Entry is only accessible to Outlet User accounts with an assigned outlet.";
-            return RedirectToAction("Index", "Home");
-        }
-
-        var outletId = user.OutletID.Value;
-        var today = (date ?? DateTime.Today).Date;
-
-        var salesToday = (await _db.DailySheets
-            .Where(ds => ds.OutletID == outletId && ds.EntryDate == today)
-            .Select(ds => ds.RetailSaleAmount)
-            .ToListAsync()).Sum();
-
-        var existing = await _db.CashEntries
-            .FirstOrDefaultAsync(c => c.OutletID == outletId && c.EntryDate == today);
-
-        var viewModel = new CashEntryViewModel
-        {
-            OutletID = outletId,
-            GroupID = user.GroupID,
-            EntryDate = today,
-            RetailSalesToday = salesToday,
-            OpeningCash = existing?.OpeningCash ?? 0,
-            CashDeposited = existing?.CashDeposited ?? 0,
-            Expenses = existing?.Expenses ?? 0,
-            ClosingCash = existing?.ClosingCash ?? 0,
-            Remarks = existing?.Remarks ?? string.Empty
-        };
-
-        return View(viewModel);
-    }
-
     [HttpPost, ValidateAntiForgeryToken]
     public async Task<IActionResult> CashEntry(CashEntryViewModel model)
     {
@@ -493,22 +443,6 @@ public class OperationsController : Controller
         await _db.SaveChangesAsync();
         TempData["SuccessMessage"] = "Stock transfer saved.";
         return RedirectToAction(nameof(StockTransfer));
-    }
-
-    private async Task LoadStockTransferLookups(int outletId, int groupId)
-    {
-        ViewBag.AvailableItems = await _db.OutletItemMasters
-            .Where(oi => oi.OutletID == outletId && oi.IsActive)
-            .Include(oi => oi.Item)!.ThenInclude(i => i!.Brand)
-            .OrderBy(oi => oi.Item.Brand.BrandName).ThenBy(oi => oi.Item.BottleMl)
-            .Select(oi => new SelectListItem(oi.Item.Brand.BrandName + " " + oi.Item.BottleMl + "ml", oi.ItemID.ToString()))
-            .ToListAsync();
-
-        ViewBag.OtherOutlets = await _db.Outlets
-            .Where(o => o.GroupID == groupId && o.IsActive && o.OutletID != outletId)
-            .OrderBy(o => o.Name)
-            .Select(o => new SelectListItem(o.Name, o.OutletID.ToString()))
-            .ToListAsync();
     }
 
     // ── GET /Operations/ImportPurchase ────────────────────────────────────
@@ -706,19 +640,60 @@ public class OperationsController : Controller
         return defaults;
     }
 
-    private class DailySheetDefaults
+
+    [HttpPost]
+    [ValidateAntiForgeryToken]
+    public async Task<IActionResult> Purchase(PurchaseViewModel model)
     {
-        public int ID { get; set; }
-        public bool IsClosed { get; set; }
-        public decimal OBStock { get; set; }
-        public decimal PurchaseQty { get; set; }
-        public decimal AddQty { get; set; }
-        public decimal LessQty { get; set; }
-        public decimal WholesaleQty { get; set; }
-        public decimal WholesaleRate { get; set; }
-        public decimal RetailSaleQty { get; set; }
-        public decimal RetailRate { get; set; }
-        public decimal PurchaseRate { get; set; }
-        public decimal AROED { get; set; }
+        ViewData["Title"] = "Purchase Entry";
+        ViewData["ActiveNav"] = "Purchase";
+
+        var currentUser = await _users.GetUserAsync(User);
+        if (currentUser is null || currentUser.OutletID is null)
+        {
+            TempData["ErrorMessage"] = "Purchase Entry is only accessible to Outlet User accounts with an assigned outlet.";
+            return RedirectToAction(nameof(HomeController.Index), "Home");
+        }
+
+        // The posted OutletID and GroupID are overwritten from the signed-in account, so a
+        // user can only ever record against their own outlet whatever the form submits.
+        model.OutletID = currentUser.OutletID.Value;
+        model.GroupID = currentUser.GroupID;
+
+        // Both checks run before the ModelState test so every error shows together; a locked
+        // date and a duplicate bill can be reported at once.
+        if (!await _validator.CanBackdateAsync(model.OutletID, model.PurchaseDate))
+        {
+            ModelState.AddModelError(nameof(model.PurchaseDate), "Backdate editing is locked for this purchase date.");
+        }
+
+        // A null bill number skips the duplicate check, so several bills without a number may
+        // share a date; the check is per outlet and per date only.
+        if (model.BillNumber is not null &&
+            await _validator.IsDuplicateBillNoAsync(model.OutletID, model.BillNumber, model.PurchaseDate))
+        {
+            ModelState.AddModelError(nameof(model.BillNumber), "This bill number already exists for the selected date.");
+        }
+
+        // On failure the item list is reloaded because ViewBag does not survive the post; the
+        // view needs the same outlet items in ItemPosition order as the GET.
+        if (!ModelState.IsValid)
+        {
+            // Validation failed — refresh items so the form can be re-rendered.
+            var outletItems = await _db.OutletItems
+                .Include(oi => oi.Item).ThenInclude(i => i.Brand)
+                .Where(oi => oi.OutletID == model.OutletID)
+                .OrderBy(oi => oi.ItemPosition)
+                .Select(oi => new { ItemID = oi.ItemID, Name = oi.Item.Brand.BrandName + " " + oi.Item.BottleMl + "ml" })
+                .ToListAsync();
+            ViewBag.Items = outletItems;
+            return View(model);
+        }
+
+        var resultId = await _purchase.RecordPurchaseAsync(model);
+        TempData["SuccessMessage"] = $"Purchase #{resultId} recorded and posted to inventory.";
+        // Redirecting after a successful save sends the browser a GET, so refreshing the page
+        // does not post the same purchase a second time.
+        return RedirectToAction(nameof(Purchase));
     }
 }

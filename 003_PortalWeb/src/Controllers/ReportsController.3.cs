@@ -76,9 +76,8 @@ public partial class ReportsController : Controller
             return new BrandwiseReportRow
             {
                 BrandName = brand,
-                WholesaleAmount = wholesale,
-                RetailAmount = retail,
-                GrandTotal = wholesale + retail,
+                TotalWholesaleAmt = wholesale,
+                TotalRetailAmt = retail,
                 PurchaseQty = purchaseQty,
                 ClosingStock = closingStock
             };

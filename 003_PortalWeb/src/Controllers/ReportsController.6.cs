@@ -66,14 +66,15 @@ public partial class ReportsController : Controller
         var closingValueByOutlet = latest.GroupBy(ds => ds.OutletID)
             .ToDictionary(g => g.Key, g => g.Sum(ds => ds.ClosingStock * ds.PurchaseRate));
 
-        var rows = items.Select(row => new MonthlyStatementRow(
-                row.OutletID,
-                row.OutletName,
-                TotalInvoiceAmt: purchaseByOutlet.GetValueOrDefault(row.OutletID, 0m),
-                TotalWholesaleAmt: row.W,
-                TotalRetailAmt: row.R,
-                TotalStockAmt: closingValueByOutlet.GetValueOrDefault(row.OutletID, 0m),
-                GrossProfit: row.P))
+        var rows = items.Select(row => new MonthlyStatementRow
+            {
+                OutletName = row.OutletName,
+                TotalPurchaseAmt = purchaseByOutlet.GetValueOrDefault(row.OutletID, 0m),
+                TotalWholesaleAmt = row.W,
+                TotalRetailAmt = row.R,
+                ClosingStockValue = closingValueByOutlet.GetValueOrDefault(row.OutletID, 0m),
+                GrossProfit = row.P
+            })
             .OrderBy(r => r.OutletName)
             .ToList();
 

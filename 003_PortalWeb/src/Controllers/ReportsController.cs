@@ -17,24 +17,6 @@ namespace Portal.Web.Controllers;
 [Authorize(Roles = "PlatformSuperAdmin,GroupSuperAdmin")]
 public class ReportsController : Controller
 {
-    private readonly AppDbContext _db;
-    private readonly UserManager<AppUser> _users;
-
-    public ReportsController(AppDbContext db, UserManager<AppUser> users)
-    {
-        _db = db;
-        _users = users;
-    }
-
-    // --------------- hub ---------------
-
-    public IActionResult Index()
-    {
-        ViewData["Title"] = "Reports";
-        ViewData["ActiveNav"] = "Reports";
-        return View();
-    }
-
     // --------------- shared helpers ---------------
 
     /// <summary>
@@ -62,67 +44,6 @@ public class ReportsController : Controller
         }
 
         return q.Where(o => o.GroupID == caller.GroupID);
-    }
-
-    private async Task LoadOutletFilterAsync(int? selectedOutletId)
-    {
-        // The dropdown is built from the same scoped set, so it never offers an outlet the caller
-        // cannot see.
-        var scoped = await (await ScopedOutletsAsync()).OrderBy(o => o.OutletName).ToListAsync();
-        ViewBag.Outlets = new SelectList(scoped, "OutletID", "OutletName", selectedOutletId);
-    }
-
-    // --------------- 2-B.1 Daily Sheet Report ---------------
-
-    [HttpGet]
-    public async Task<IActionResult> DailySheetReport(int? outletId, DateTime? date)
-    {
-        ViewData["Title"] = "Daily Sheet Report";
-        ViewData["ActiveNav"] = "Reports";
-
-        var scoped = await ScopedOutletsAsync();
-        var scopedOutletIds = await scoped.Select(o => o.OutletID).ToListAsync();
-
-        // With no outlet chosen, the first scoped outlet is preselected so the dropdown matches
-        // the sheet shown below it.
-        await LoadOutletFilterAsync(outletId ?? scopedOutletIds.FirstOrDefault());
-
-        var entryDate = (date ?? DateTime.Today).Date;
-        // FirstOrDefault on an empty id list gives 0, which marks "no visible outlet" in the check
-        // below.
-        int effectiveOutletId = outletId ?? scopedOutletIds.FirstOrDefault();
-
-        var rows = new List<DailySheetReportRow>();
-        // The Contains check stops a requested outlet id outside the caller's scope from being
-        // read. In that case the view still gets the id, but with no rows.
-        if (effectiveOutletId != 0 && scopedOutletIds.Contains(effectiveOutletId))
-        {
-            rows = await _db.DailySheets
-                .Include(ds => ds.Item).ThenInclude(i => i.Brand)
-                .Where(ds => ds.OutletID == effectiveOutletId && ds.EntryDate == entryDate)
-                .OrderBy(ds => ds.Item.Brand!.BrandName)
-                .Select(ds => new DailySheetReportRow
-                {
-                    ItemName = ds.Item.Brand!.BrandName + " " + ds.Item.BottleMl + "ml",
-                    OBStock = ds.OBStock,
-                    PurchaseQty = ds.PurchaseQty,
-                    AddQty = ds.AddQty,
-                    LessQty = ds.LessQty,
-                    WholesaleQty = ds.WholesaleQty,
-                    WholeSaleAmount = ds.WholeSaleAmount,
-                    RetailSaleQty = ds.RetailSaleQty,
-                    RetailSaleAmount = ds.RetailSaleAmount,
-                    ClosingStock = ds.ClosingStock,
-                })
-                .ToListAsync();
-        }
-
-        return View(new DailySheetReportViewModel
-        {
-            OutletID = effectiveOutletId,
-            EntryDate = entryDate,
-            Rows = rows,
-        });
     }
 
     // --------------- 2-B.2 Purchase Summary ---------------
@@ -654,5 +575,46 @@ public class ReportsController : Controller
             ToDate = dateTo,
             Rows = rows,
         });
+    }
+
+    // GET /Reports/StockSummary
+    public async Task<IActionResult> StockSummary(DateTime? asOf)
+    {
+        ViewData["Title"]     = "Stock Summary";
+        ViewData["ActiveNav"] = "Reports";
+
+        // Cutoff is midnight at the start of the day after asOf, so "< cutoff" keeps entries at
+        // any time on asOf itself. For example, asOf on the 5th at 14:30 gives a cutoff of 00:00
+        // on the 6th.
+        DateTime cutoff = (asOf ?? DateTime.Today).Date.AddDays(1); // include full day
+
+        var scoped = await ScopedOutletsAsync();
+        // If no outlets are in scope, the list is empty, Contains matches nothing, and the report
+        // has no rows.
+        var scopedIds = await scoped.Select(o => o.OutletID).ToListAsync();
+
+        var sheets = await _db.DailySheets
+            .Include(ds => ds.Outlet)
+            .Where(ds => scopedIds.Contains(ds.OutletID) && ds.EntryDate < cutoff)
+            .ToListAsync();
+
+        // Grouping by OutletID as well as the name keeps two outlets with the same name in
+        // separate rows.
+        var rows = sheets
+            .GroupBy(ds => new { ds.OutletID, ds.Outlet.OutletName })
+            .Select(g => new StockSummaryRow
+            {
+                OutletName       = g.Key.OutletName,
+                OpeningStockQty  = g.Sum(ds => ds.OpeningStockQty),
+                NewPurchaseQty   = g.Sum(ds => ds.NewPurchaseQty),
+                RetailSaleQty    = g.Sum(ds => ds.RetailSaleQty),
+                WholesaleQty     = g.Sum(ds => ds.WholesaleQty),
+                ClosingStockQty  = g.Sum(ds => ds.ClosingStockQty),
+            })
+            .OrderBy(r => r.OutletName)
+            .ToList();
+
+        // The view gets the requested date, not the day-after cutoff used for filtering.
+        return View(new StockSummaryViewModel { AsOf = asOf ?? DateTime.Today, Rows = rows });
     }
 }

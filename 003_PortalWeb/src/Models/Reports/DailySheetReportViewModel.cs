@@ -114,6 +114,8 @@ public class NetProfitViewModel
 /// </summary>
 public class NetProfitRow
 {
+    public int OutletID { get; set; }
+
     public string OutletName { get; set; } = string.Empty;
 
     public decimal TotalSalesAmt { get; set; }
@@ -220,11 +222,15 @@ public class TransactionSummaryViewModel
 
 public class TransactionSummaryRow
 {
+    public int OutletID { get; set; }
+
     public string OutletName { get; set; } = string.Empty;
 
     public int PurchaseCount { get; set; }
 
     public decimal PurchaseAmt { get; set; }
+
+    public int DailySheetCount { get; set; }
 
     public decimal WholesaleAmt { get; set; }
 
