@@ -7,7 +7,7 @@ namespace Portal.Core.Bootstraper
     /// Any type in this assembly whose name ends in "Adapter" is registered under all its
     /// interfaces, so UserAdapter resolves as IUserAdapter.
     /// </summary>
-    public class CoreRegistrationModule : Module
+    public class CoreRegistrationModule : Autofac.Module
     {
         protected override void Load(ContainerBuilder builder)
         {
