@@ -53,7 +53,7 @@ public partial class ReportsController : Controller
                       && ds.EntryDate >= dateFrom
                       && ds.EntryDate <= dateTo)
             .GroupBy(ds => ds.OutletID)
-            .Select(g => new { OutletID = g.Key, Count = g.Count(), Wholesale = g.Sum(ds => ds.WholeSaleAmount), Retail = g.Sum(ds => ds.RetailSaleAmount) })
+            .Select(g => new { OutletID = g.Key, Wholesale = g.Sum(ds => ds.WholeSaleAmount), Retail = g.Sum(ds => ds.RetailSaleAmount) })
             .ToListAsync();
 
         var transfers = await _db.StockTransfers
@@ -91,7 +91,7 @@ public partial class ReportsController : Controller
                     OutletName        = outlet?.OutletName ?? $"Outlet {outletIdKey}",
                     PurchaseCount     = pur?.Count    ?? 0,
                     PurchaseAmt       = pur?.Amount   ?? 0,
-                    DailySheetCount   = ds?.Count     ?? 0,
+                    DailySheetCount   = dailySheets.Any(d => d.OutletID == outletIdKey) ? 1 : 0,
                     WholesaleAmt      = ds?.Wholesale ?? 0,
                     RetailAmt         = ds?.Retail    ?? 0,
                     StockTransferCount = tf?.Count    ?? 0,
