@@ -31,4 +31,12 @@ SQL
 su postgres -c "psql -q -tc \"SELECT 1 FROM pg_database WHERE datname = 'portal'\"" | grep -q 1 \
     || su postgres -c "createdb -O portal portal"
 
-dotnet test Portal.sln "$@"
+log=$(mktemp)
+set +e
+dotnet test Portal.sln "$@" 2>&1 | tee "$log"
+status=${PIPESTATUS[0]}
+set -e
+# One closing line for the whole run, summed over the test projects.
+grep -E "^(Passed|Failed)!" "$log" | sed -E 's/.*Failed: *([0-9]+), Passed: *([0-9]+).*/\2 \1/' \
+    | awk '{p += $1; f += $2} END {printf "%d passed, %d failed\n", p, f}'
+exit "$status"

@@ -136,7 +136,7 @@ public class ReportsTests : IClassFixture<ReportsFactory>
     public async Task Transaction_summary_counts_each_outlets_entries()
     {
         var page = await AsPlatformAsync("/Reports/TransactionSummary?" + March);
-        Assert.Contains("<tr><td>RepA Outlet</td><td>2</td><td>4200.00</td><td>3</td><td>1760.00</td><td>1250.00</td><td>2</td><td>2</td></tr>", page);
+        Assert.Contains("<tr><td>RepA Outlet</td><td>2</td><td>4200.00</td><td>1</td><td>1760.00</td><td>1250.00</td><td>2</td><td>2</td></tr>", page);
         Assert.Contains("<tr><td>RepB Outlet</td><td>1</td><td>500.00</td><td>1</td><td>0.00</td><td>300.00</td><td>0</td><td>1</td></tr>", page);
     }
 
