@@ -163,7 +163,8 @@ public class SyncController : ControllerBase
     }
 
     /// Returns master data (items/brands/categories/outlet/group/users) for this outlet. `since`
-    /// null => everything; otherwise only rows with UpdatedAtUtc newer than that marker.
+    /// null => everything; otherwise only rows with UpdatedAtUtc newer than that marker, plus the
+    /// items newly set for the outlet and the brands and categories of the items returned.
     [HttpGet("pull-master")]
     public async Task<IActionResult> PullMaster(DateTime? since)
     {
@@ -184,17 +185,21 @@ public class SyncController : ControllerBase
             .Select(oi => oi.ItemID)
             .ToListAsync();
 
+        var outletItems = await _db.OutletItems.Where(oi => oi.OutletID == outletId && oi.UpdatedAtUtc > sinceDate).ToListAsync();
+        var newItemIds = outletItems.Select(oi => oi.ItemID).ToList();
+
         var items = await _db.Items
-            .Where(i => itemIds.Contains(i.ItemID) && i.UpdatedAtUtc > sinceDate)
+            .Where(i => itemIds.Contains(i.ItemID) && (i.UpdatedAtUtc > sinceDate || newItemIds.Contains(i.ItemID)))
             .ToListAsync();
 
         var brandIds = await _db.Items.Where(i => itemIds.Contains(i.ItemID)).Select(i => i.BrandID).Distinct().ToListAsync();
-        var brands = await _db.Brands.Where(b => brandIds.Contains(b.BrandID) && b.UpdatedAtUtc > sinceDate).ToListAsync();
+        var itemBrandIds = items.Select(i => i.BrandID).ToList();
+        var brands = await _db.Brands.Where(b => brandIds.Contains(b.BrandID) && (b.UpdatedAtUtc > sinceDate || itemBrandIds.Contains(b.BrandID))).ToListAsync();
 
         var categoryIds = await _db.Brands.Where(b => brandIds.Contains(b.BrandID) && b.CategoryID != null).Select(b => b.CategoryID!.Value).Distinct().ToListAsync();
-        var categories = await _db.Categories.Where(c => categoryIds.Contains(c.CategoryID) && c.UpdatedAtUtc > sinceDate).ToListAsync();
+        var brandCategoryIds = brands.Where(b => b.CategoryID != null).Select(b => b.CategoryID!.Value).ToList();
+        var categories = await _db.Categories.Where(c => categoryIds.Contains(c.CategoryID) && (c.UpdatedAtUtc > sinceDate || brandCategoryIds.Contains(c.CategoryID))).ToListAsync();
 
-        var outletItems = await _db.OutletItems.Where(oi => oi.OutletID == outletId && oi.UpdatedAtUtc > sinceDate).ToListAsync();
         var retailRates = await _db.RetailRates.Where(r => r.OutletID == outletId && r.UpdatedAtUtc > sinceDate).ToListAsync();
         var wholesaleRates = await _db.WholesaleRates.Where(w => w.OutletID == outletId && w.UpdatedAtUtc > sinceDate).ToListAsync();
 
