@@ -506,9 +506,10 @@ public class SystemMgmtController : Controller
             .OrderBy(o => o.ItemPosition)
             .ToListAsync();
 
-        // Positions are found by sorted order rather than by ItemPosition value, so gaps or
-        // duplicates in the stored numbers do not matter. The neighbour is always the next or
-        // previous row in that order.
+        // Positions are found by sorted order rather than by ItemPosition value, and the rows are
+        // numbered 1..n in that order before the swap, so gaps or duplicates in the stored numbers
+        // do not matter. The neighbour is always the next or previous row in that order.
+        for (var i = 0; i < oi.Count; i++) oi[i].ItemPosition = i + 1;
         var idx = oi.FindIndex(i => i.ItemID == itemId);
         // An item that is not listed for this outlet causes no change. This also covers an itemId
         // that belongs to another outlet.
