@@ -53,6 +53,8 @@ public class BrandItemRow
     public int BottleMl { get; set; }
 
     [Display(Name = "KSBCL Code")]
+    // Unticked sizes post an empty code, which must not fail the implicit required check.
+    [Required(AllowEmptyStrings = true), DisplayFormat(ConvertEmptyStringToNull = false)]
     public string KSBCLItemCode { get; set; } = string.Empty;
 
     [Display(Name = "Invoice Rate")]
