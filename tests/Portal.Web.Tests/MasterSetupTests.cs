@@ -110,7 +110,7 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
     }
 
     [Fact]
-    public async Task Set_items_for_outlet_assigns_the_ticked_items_with_rate_and_opening_stock()
+    public async Task Set_items_for_outlet_assigns_the_ticked_items_which_the_outlet_user_sees_on_the_daily_sheet()
     {
         var seed = await _factory.SeedOutletAsync("Si");
         var items = await _factory.WithDbAsync(async (db, _) =>
@@ -137,6 +137,9 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
         Assert.Equal([(150m, 12m), (40.5m, 24m)], rates.Select(r => (r.RetailRate, r.OpeningStock)));
         Assert.Equal(3, await _factory.WithDbAsync((db, _) => db.OutletItems.CountAsync(o => o.OutletID == seed.Outlet.OutletID)));
         Assert.Contains($"Items set for outlet ID {seed.Outlet.OutletID}", await DashboardAsync(admin));
+        var sheet = await (await _factory.SignInAsync("siuser")).GetStringAsync("/Operations/DailySheet");
+        Assert.Contains("Si Gold 750ml", sheet);
+        Assert.Contains("Si Gold 180ml", sheet);
     }
 
     [Fact]
