@@ -213,5 +213,8 @@ public class SystemMgmtTests : IClassFixture<PortalFactory>
 
         AssertRedirect(response, "/SystemMgmt/ReorderItems");
         Assert.Equal(new[] { before[1], before[0], before[2] }, await OrderAsync());
+        var sheet = await (await _factory.SignInAsync(seeded.User.UserName!)).GetStringAsync("/Operations/DailySheet");
+        Assert.Equal(new[] { before[1], before[0], before[2] },
+            Regex.Matches(sheet, @"name=""Rows\[\d+\]\.ItemID"" value=""(\d+)""").Select(m => m.Groups[1].Value));
     }
 }
