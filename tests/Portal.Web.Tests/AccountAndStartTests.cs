@@ -11,7 +11,7 @@ public class AccountAndStartTests : IClassFixture<PortalFactory>
     [Fact]
     public async Task Central_start_seeds_the_admin_who_signs_in_and_sees_the_dashboard()
     {
-        var client = await _factory.SignInAsync("admin", PortalFactory.AdminPassword);
+        var client = await _factory.SignInAdminAsync();
         var page = await client.GetStringAsync("/");
         Assert.Contains("<h1>Dashboard</h1>", page);
     }
@@ -58,7 +58,7 @@ public class AccountAndStartTests : IClassFixture<PortalFactory>
             return await PortalFactory.CreateUserAsync(users, "dashadmin", "GroupSuperAdmin", a.Group.GroupID);
         });
 
-        var platform = await (await _factory.SignInAsync("admin", PortalFactory.AdminPassword)).GetStringAsync("/");
+        var platform = await (await _factory.SignInAdminAsync()).GetStringAsync("/");
         var group = await (await _factory.SignInAsync("dashadmin")).GetStringAsync("/");
 
         Assert.Contains("<tr><th>Today's retail sales</th><td>350.00</td></tr>", platform);

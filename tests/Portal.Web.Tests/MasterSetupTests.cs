@@ -11,8 +11,6 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
 
     public MasterSetupTests(PortalFactory factory) => _factory = factory;
 
-    private Task<HttpClient> AdminAsync() => _factory.SignInAsync("admin", PortalFactory.AdminPassword);
-
     private static async Task<string> TextAsync(HttpResponseMessage response) => WebUtility.HtmlDecode(await response.Content.ReadAsStringAsync());
 
     private static async Task<string> DashboardAsync(HttpClient client) => WebUtility.HtmlDecode(await client.GetStringAsync("/"));
@@ -20,7 +18,7 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
     [Fact]
     public async Task Create_super_admin_makes_the_group_and_its_admin()
     {
-        var admin = await AdminAsync();
+        var admin = await _factory.SignInAdminAsync();
         var response = await admin.PostFormAsync("/MasterSetup/CreateSuperAdmin", new()
         {
             ["GroupName"] = "Sa Group", ["ContactPerson"] = "Ravi", ["EmailID"] = "ravi@example.com",
@@ -36,7 +34,7 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
     [Fact]
     public async Task Create_super_admin_refused_by_identity_leaves_no_group()
     {
-        var response = await (await AdminAsync()).PostFormAsync("/MasterSetup/CreateSuperAdmin", new()
+        var response = await (await _factory.SignInAdminAsync()).PostFormAsync("/MasterSetup/CreateSuperAdmin", new()
         {
             ["GroupName"] = "Weak Group", ["UserName"] = "weakadmin", ["Password"] = "weak"
         });
@@ -49,7 +47,7 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
     public async Task Create_outlet_stores_its_details()
     {
         var seed = await _factory.SeedOutletAsync("Co");
-        var admin = await AdminAsync();
+        var admin = await _factory.SignInAdminAsync();
         var response = await admin.PostFormAsync("/MasterSetup/CreateOutlet", new()
         {
             ["GroupID"] = seed.Group.GroupID.ToString(), ["OutletName"] = "Co Second", ["Address"] = "1 MG Road", ["Place"] = "Mysuru",
@@ -66,7 +64,7 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
     public async Task Create_user_makes_an_outlet_user_who_can_sign_in()
     {
         var seed = await _factory.SeedOutletAsync("Cu");
-        var admin = await AdminAsync();
+        var admin = await _factory.SignInAdminAsync();
         var response = await admin.PostFormAsync("/MasterSetup/CreateUser", new()
         {
             ["GroupID"] = seed.Group.GroupID.ToString(), ["OutletID"] = seed.Outlet.OutletID.ToString(), ["UserName"] = "cunew", ["Password"] = PortalFactory.Password
@@ -87,7 +85,7 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
     [Fact]
     public async Task Create_brand_makes_items_of_the_ticked_sizes_only()
     {
-        var admin = await AdminAsync();
+        var admin = await _factory.SignInAdminAsync();
         var fields = new Dictionary<string, string> { ["BrandName"] = "Cb Royal", ["CategoryID"] = "" };
         for (var i = 0; i < Sizes.Length; i++)
         {
@@ -121,7 +119,7 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
             await db.SaveChangesAsync();
             return list;
         });
-        var admin = await AdminAsync();
+        var admin = await _factory.SignInAdminAsync();
         Assert.Contains(">Si Gold</option>", await admin.GetStringAsync("/MasterSetup/SetItemsForOutlet"));
 
         var response = await admin.PostFormAsync("/MasterSetup/SetItemsForOutlet", new()
@@ -146,7 +144,7 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
     public async Task Wholesale_rate_is_stored_for_the_outlet_item()
     {
         var seed = await _factory.SeedOutletAsync("Wr");
-        var response = await (await AdminAsync()).PostFormAsync("/MasterSetup/WholesaleRate", new()
+        var response = await (await _factory.SignInAdminAsync()).PostFormAsync("/MasterSetup/WholesaleRate", new()
         {
             ["GroupID"] = seed.Group.GroupID.ToString(), ["OutletID"] = seed.Outlet.OutletID.ToString(), ["ItemID"] = seed.Item.ItemID.ToString(), ["WholesaleRateValue"] = "140.25"
         });
@@ -159,7 +157,7 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
     public async Task Get_outlets_by_group_lists_the_groups_outlets()
     {
         var seed = await _factory.SeedOutletAsync("Jg");
-        var json = await (await AdminAsync()).GetStringAsync($"/MasterSetup/GetOutletsByGroup?groupId={seed.Group.GroupID}");
+        var json = await (await _factory.SignInAdminAsync()).GetStringAsync($"/MasterSetup/GetOutletsByGroup?groupId={seed.Group.GroupID}");
         Assert.Equal($"[{{\"outletID\":{seed.Outlet.OutletID},\"outletName\":\"Jg Outlet\"}}]", json);
     }
 
@@ -167,7 +165,7 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
     public async Task Get_items_by_brand_lists_the_brands_items()
     {
         var seed = await _factory.SeedOutletAsync("Jb");
-        var json = await (await AdminAsync()).GetStringAsync($"/MasterSetup/GetItemsByBrand?brandId={seed.Item.BrandID}");
+        var json = await (await _factory.SignInAdminAsync()).GetStringAsync($"/MasterSetup/GetItemsByBrand?brandId={seed.Item.BrandID}");
         Assert.Equal($"[{{\"itemID\":{seed.Item.ItemID},\"bottleMl\":750,\"invoiceRate\":100,\"aroed\":5,\"ksbclItemCode\":\"\"}}]", json);
     }
 
@@ -175,7 +173,7 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
     public async Task Get_outlet_items_lists_what_the_outlet_has()
     {
         var seed = await _factory.SeedOutletAsync("Jo");
-        var json = await (await AdminAsync()).GetStringAsync($"/MasterSetup/GetOutletItems?outletId={seed.Outlet.OutletID}");
+        var json = await (await _factory.SignInAdminAsync()).GetStringAsync($"/MasterSetup/GetOutletItems?outletId={seed.Outlet.OutletID}");
         Assert.Equal($"[{{\"itemID\":{seed.Item.ItemID},\"bottleMl\":750,\"brandDescription\":\"\"}}]", json);
     }
 
@@ -193,7 +191,7 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
         var posted = fields.Split(';').Select(f => f.Split('=')).ToDictionary(f => f[0], f => f[1]);
         posted["Password"] = PortalFactory.Password;
 
-        var response = await (await AdminAsync()).PostFormAsync("/MasterSetup/" + form, posted);
+        var response = await (await _factory.SignInAdminAsync()).PostFormAsync("/MasterSetup/" + form, posted);
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Contains(error, await TextAsync(response));

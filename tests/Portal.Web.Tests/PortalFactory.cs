@@ -70,6 +70,9 @@ public class PortalFactory : WebApplicationFactory<Program>
     /// <summary>A client that keeps cookies and does not follow redirects.</summary>
     public HttpClient NewClient() => CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
+    /// <summary>A client signed in as the seeded platform admin.</summary>
+    public Task<HttpClient> SignInAdminAsync() => SignInAsync("admin", AdminPassword);
+
     /// <summary>A client signed in through the login form.</summary>
     public async Task<HttpClient> SignInAsync(string userName, string password = Password)
     {

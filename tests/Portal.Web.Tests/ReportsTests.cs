@@ -59,7 +59,7 @@ public class ReportsTests : IClassFixture<ReportsFactory>
     private async Task<string> AsPlatformAsync(string url)
     {
         await _factory.Seeded;
-        return await (await _factory.SignInAsync("admin", PortalFactory.AdminPassword)).GetStringAsync(url);
+        return await (await _factory.SignInAdminAsync()).GetStringAsync(url);
     }
 
     [Fact]

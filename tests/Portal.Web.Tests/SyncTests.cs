@@ -63,7 +63,7 @@ public class SyncCentralTests : IClassFixture<PortalFactory>
             "token" or "revoked" => TokenClient(token),
             "unknown" => TokenClient(Guid.NewGuid()),
             "cookie" => cookie,
-            "admin" => await _factory.SignInAsync("admin", PortalFactory.AdminPassword),
+            "admin" => await _factory.SignInAdminAsync(),
             _ => _factory.NewClient(),
         };
 

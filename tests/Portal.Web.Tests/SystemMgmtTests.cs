@@ -11,8 +11,6 @@ public class SystemMgmtTests : IClassFixture<PortalFactory>
 
     public SystemMgmtTests(PortalFactory factory) => _factory = factory;
 
-    private Task<HttpClient> AdminAsync() => _factory.SignInAsync("admin", PortalFactory.AdminPassword);
-
     private static void AssertRedirect(HttpResponseMessage response, string path)
     {
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
@@ -33,7 +31,7 @@ public class SystemMgmtTests : IClassFixture<PortalFactory>
     {
         if (!await _factory.WithDbAsync((db, _) => db.Outlets.AnyAsync(o => o.OutletName == "PageGroup Outlet")))
             await _factory.SeedOutletAsync("PageGroup");
-        var page = await (await AdminAsync()).GetStringAsync(url);
+        var page = await (await _factory.SignInAdminAsync()).GetStringAsync(url);
         Assert.Contains($"<h1>{title}</h1>", page);
         Assert.Contains(content, page);
     }
@@ -46,7 +44,7 @@ public class SystemMgmtTests : IClassFixture<PortalFactory>
             for (var i = 1; i <= 21; i++) await PortalFactory.CreateUserAsync(users, $"pager{i:00}", "OutletUser", 0);
             return await PortalFactory.CreateUserAsync(users, "unpaged", "OutletUser", 0);
         });
-        var client = await AdminAsync();
+        var client = await _factory.SignInAdminAsync();
 
         var first = await client.GetStringAsync("/SystemMgmt/Users?search=pager");
         var second = await client.GetStringAsync("/SystemMgmt/Users?search=pager&page=2");
@@ -63,7 +61,7 @@ public class SystemMgmtTests : IClassFixture<PortalFactory>
     public async Task A_deactivated_user_leaves_the_list_and_cannot_sign_in()
     {
         var user = await _factory.WithDbAsync((_, users) => PortalFactory.CreateUserAsync(users, "leaver", "OutletUser", 0));
-        var client = await AdminAsync();
+        var client = await _factory.SignInAdminAsync();
 
         var response = await client.PostFormAsync("/SystemMgmt/ToggleUser", new() { ["id"] = user.Id, ["showInactive"] = "False" }, "/SystemMgmt/Users");
 
@@ -98,7 +96,7 @@ public class SystemMgmtTests : IClassFixture<PortalFactory>
     public async Task Editing_a_group_saves()
     {
         var seeded = await _factory.SeedOutletAsync("EditG");
-        var client = await AdminAsync();
+        var client = await _factory.SignInAdminAsync();
 
         var response = await client.PostFormAsync("/SystemMgmt/EditGroup", new()
         {
@@ -115,7 +113,7 @@ public class SystemMgmtTests : IClassFixture<PortalFactory>
     public async Task Editing_an_outlet_checks_the_GSTIN_pattern_then_saves()
     {
         var seeded = await _factory.SeedOutletAsync("EditO");
-        var client = await AdminAsync();
+        var client = await _factory.SignInAdminAsync();
         Dictionary<string, string> Form(string gstin) => new()
         {
             ["OutletID"] = seeded.Outlet.OutletID.ToString(), ["GroupID"] = seeded.Group.GroupID.ToString(), ["OutletName"] = "EditO Renamed",
@@ -144,7 +142,7 @@ public class SystemMgmtTests : IClassFixture<PortalFactory>
             await db.SaveChangesAsync();
             return category.CategoryID;
         });
-        var client = await AdminAsync();
+        var client = await _factory.SignInAdminAsync();
         var formPage = $"/SystemMgmt/EditBrand/{seeded.Item.BrandID}";
         Dictionary<string, string> Form(string name) => new()
             { ["brandId"] = seeded.Item.BrandID.ToString(), ["brandName"] = name, ["categoryId"] = categoryId.ToString() };
@@ -161,7 +159,7 @@ public class SystemMgmtTests : IClassFixture<PortalFactory>
     [Fact]
     public async Task A_category_is_created_renamed_and_not_deleted_while_it_has_brands()
     {
-        var client = await AdminAsync();
+        var client = await _factory.SignInAdminAsync();
 
         var created = await client.PostFormAsync("/SystemMgmt/CreateCategory",
             new() { ["categoryName"] = "Brandy", ["liquorGroupId"] = "", ["displayOrder"] = "7" });
@@ -202,7 +200,7 @@ public class SystemMgmtTests : IClassFixture<PortalFactory>
             }
             return await db.SaveChangesAsync();
         });
-        var client = await AdminAsync();
+        var client = await _factory.SignInAdminAsync();
         var url = $"/SystemMgmt/ReorderItems?outletId={seeded.Outlet.OutletID}";
         async Task<List<string>> OrderAsync() => Regex.Matches(await client.GetStringAsync(url), @"name=""itemId"" value=""(\d+)""")
             .Select(m => m.Groups[1].Value).Distinct().ToList();
