@@ -142,6 +142,26 @@ public class SyncCentralTests : IClassFixture<PortalFactory>
     }
 
     [Fact]
+    public async Task Pull_since_returns_rates_and_brands_edited_at_central()
+    {
+        var (outlet, item, _, token) = await SeedWithTokenAsync("Edit");
+        var client = TokenClient(token);
+        var first = await client.GetFromJsonAsync<PullMasterResponse>("/api/sync/pull-master");
+        var admin = await _factory.SignInAdminAsync();
+
+        await admin.PostFormAsync("/MasterSetup/SetItemsForOutlet", new()
+        {
+            ["GroupID"] = outlet.GroupID.ToString(), ["OutletID"] = outlet.OutletID.ToString(), ["BrandID"] = item.BrandID.ToString(),
+            ["Items[0].IsSelected"] = "true", ["Items[0].ItemID"] = item.ItemID.ToString(), ["Items[0].RetailRate"] = "160", ["Items[0].OpeningStock"] = "10"
+        });
+        await admin.PostFormAsync("/SystemMgmt/EditBrand", new() { ["brandId"] = item.BrandID.ToString(), ["brandName"] = "Edit Renamed" }, $"/SystemMgmt/EditBrand/{item.BrandID}");
+        var after = await client.GetFromJsonAsync<PullMasterResponse>("/api/sync/pull-master?since=" + Uri.EscapeDataString(first!.ServerTimeUtc.ToString("o")));
+
+        Assert.Equal(160, Assert.Single(after!.RetailRates).RetailRate);
+        Assert.Equal("Edit Renamed", Assert.Single(after.Brands).BrandName);
+    }
+
+    [Fact]
     public async Task Central_has_no_provisioning_no_sync_settings_and_reports_only_the_status_flag()
     {
         var (_, _, cookie, _) = await SeedWithTokenAsync("Cen");

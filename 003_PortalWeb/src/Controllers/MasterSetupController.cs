@@ -388,6 +388,7 @@ namespace Portal.Web.Controllers
                 {
                     rate.RetailRate = row.RetailRate;
                     rate.OpeningStock = row.OpeningStock;
+                    rate.UpdatedAtUtc = DateTime.UtcNow;
                 }
             }
 
@@ -451,6 +452,7 @@ namespace Portal.Web.Controllers
             else
             {
                 existing.WholesaleRate = model.WholesaleRateValue;
+                existing.UpdatedAtUtc = DateTime.UtcNow;
             }
 
             // This action writes no activity log entry, unlike the other create actions.

@@ -300,6 +300,7 @@ public class SystemMgmtController : Controller
 
         brand.BrandName   = brandName;
         brand.CategoryID  = categoryId;
+        brand.UpdatedAtUtc = DateTime.UtcNow;
         await _db.SaveChangesAsync();
         TempData["SuccessMessage"] = "Brand updated successfully.";
         return RedirectToAction(nameof(Brands));
@@ -309,7 +310,7 @@ public class SystemMgmtController : Controller
     public async Task<IActionResult> ToggleBrand(int id, bool showInactive)
     {
         var brand = await _db.Brands.FindAsync(id);
-        if (brand is not null) { brand.IsActive = !brand.IsActive; await _db.SaveChangesAsync(); }
+        if (brand is not null) { brand.IsActive = !brand.IsActive; brand.UpdatedAtUtc = DateTime.UtcNow; await _db.SaveChangesAsync(); }
         return RedirectToAction(nameof(Brands), new { showInactive });
     }
 
@@ -509,7 +510,7 @@ public class SystemMgmtController : Controller
         // Positions are found by sorted order rather than by ItemPosition value, and the rows are
         // numbered 1..n in that order before the swap, so gaps or duplicates in the stored numbers
         // do not matter. The neighbour is always the next or previous row in that order.
-        for (var i = 0; i < oi.Count; i++) oi[i].ItemPosition = i + 1;
+        for (var i = 0; i < oi.Count; i++) { oi[i].ItemPosition = i + 1; oi[i].UpdatedAtUtc = DateTime.UtcNow; }
         var idx = oi.FindIndex(i => i.ItemID == itemId);
         // An item that is not listed for this outlet causes no change. This also covers an itemId
         // that belongs to another outlet.
