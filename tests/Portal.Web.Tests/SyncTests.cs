@@ -290,6 +290,7 @@ public class SyncEndToEndTests
             return db.SaveChangesAsync();
         });
         await WaitForAsync(() => outlet.WithDbAsync((db, _) => db.OutletItems.AnyAsync(oi => oi.ItemID == item.ItemID && oi.Item!.Brand!.BrandName == "Far New")), "the new item at the outlet");
+        Assert.Contains("<tr><th>Items set</th><td>2</td></tr>", await user!.GetStringAsync("/"));
 
         // An unreachable address shows in LastError; the right one recovers.
         Assert.Equal(HttpStatusCode.Redirect, (await user!.PostFormAsync("/SyncSettings", new() { ["CentralServerUrl"] = "http://127.0.0.1:1" })).StatusCode);

@@ -15,8 +15,7 @@ public class DashboardService(AppDbContext db) : IDashboardService
         var today = DateTime.Today;
         var users = db.Users.Where(u => groupId == null || u.GroupID == groupId);
         var outlets = db.Outlets.Where(o => (groupId == null || o.GroupID == groupId) && (outletId == null || o.OutletID == outletId));
-        var outletItems = db.OutletItems.Where(oi => (groupId == null || oi.GroupID == groupId) && (outletId == null || oi.OutletID == outletId));
-        // SQLite cannot sum decimals in the database, so the day's amounts are summed here.
+        var outletItems = db.OutletItems.Where(oi => outletId != null ? oi.OutletID == outletId : groupId == null || oi.GroupID == groupId);
         var sheets = db.DailySheets.Where(ds => ds.EntryDate == today
             && (groupId == null || ds.GroupID == groupId) && (outletId == null || ds.OutletID == outletId));
 
@@ -27,8 +26,8 @@ public class DashboardService(AppDbContext db) : IDashboardService
             TotalBrands = await db.Brands.CountAsync(),
             ItemsSet = await outletItems.CountAsync(),
             TotalGroups = await db.Groups.CountAsync(g => groupId == null || g.GroupID == groupId),
-            TodayRetailAmount = (await sheets.Select(ds => ds.RetailSaleAmount).ToListAsync()).Sum(),
-            TodayWholesaleAmount = (await sheets.Select(ds => ds.WholeSaleAmount).ToListAsync()).Sum(),
+            TodayRetailAmount = await sheets.SumAsync(ds => ds.RetailSaleAmount),
+            TodayWholesaleAmount = await sheets.SumAsync(ds => ds.WholeSaleAmount),
             TodayPurchaseCount = await db.Purchases.CountAsync(p => p.PurchaseDate == today
                 && (groupId == null || p.GroupID == groupId) && (outletId == null || p.OutletID == outletId)),
             RecentActivities = await db.ActivityLogs.OrderByDescending(a => a.CreatedAtUtc).Take(10).ToListAsync()
