@@ -31,6 +31,8 @@ public class SyncCentralTests : IClassFixture<PortalFactory>
         return client;
     }
 
+    private static string SinceUrl(DateTime t) => "/api/sync/pull-master?since=" + Uri.EscapeDataString(t.ToString("o"));
+
     [Fact]
     public async Task Register_device_gives_a_token_that_pulls_the_outlets_master_data_and_users()
     {
@@ -123,7 +125,6 @@ public class SyncCentralTests : IClassFixture<PortalFactory>
         var late = new ItemMaster { Brand = new BrandMaster { BrandName = "Since Late" }, BottleMl = 180 };
         await _factory.WithDbAsync((db, _) => { db.Items.Add(late); return db.SaveChangesAsync(); });
         var first = await client.GetFromJsonAsync<PullMasterResponse>("/api/sync/pull-master");
-        string SinceUrl(DateTime t) => "/api/sync/pull-master?since=" + Uri.EscapeDataString(t.ToString("o"));
 
         var unchanged = await client.GetFromJsonAsync<PullMasterResponse>(SinceUrl(first!.ServerTimeUtc));
         await _factory.WithDbAsync((db, _) =>
@@ -155,7 +156,7 @@ public class SyncCentralTests : IClassFixture<PortalFactory>
             ["Items[0].IsSelected"] = "true", ["Items[0].ItemID"] = item.ItemID.ToString(), ["Items[0].RetailRate"] = "160", ["Items[0].OpeningStock"] = "10"
         });
         await admin.PostFormAsync("/SystemMgmt/EditBrand", new() { ["brandId"] = item.BrandID.ToString(), ["brandName"] = "Edit Renamed" }, $"/SystemMgmt/EditBrand/{item.BrandID}");
-        var after = await client.GetFromJsonAsync<PullMasterResponse>("/api/sync/pull-master?since=" + Uri.EscapeDataString(first!.ServerTimeUtc.ToString("o")));
+        var after = await client.GetFromJsonAsync<PullMasterResponse>(SinceUrl(first!.ServerTimeUtc));
 
         Assert.Equal(160, Assert.Single(after!.RetailRates).RetailRate);
         Assert.Equal("Edit Renamed", Assert.Single(after.Brands).BrandName);
