@@ -3,6 +3,7 @@ using Autofac;
 using Portal.Core;
 using Portal.Core.Adapters;
 using Portal.Core.Bootstraper;
+using Portal.Core.Domain.Model.Content;
 using Portal.Model;
 
 namespace Portal.Libraries.Tests;
@@ -49,5 +50,13 @@ public class PortalTests
     public void Phone_patterns_match_polish_numbers(string pattern, string phone, bool matches)
     {
         Assert.Equal(matches, Regex.IsMatch(phone, pattern));
+    }
+
+    [Fact]
+    public void Games_loaded_apart_with_one_ID_are_equal()
+    {
+        var games = new HashSet<Game> { new Game { ID = 7 }, new Game { ID = 7 } };
+        Assert.Single(games);
+        Assert.NotEqual(new Game { ID = 7 }, new Game { ID = 8 });
     }
 }

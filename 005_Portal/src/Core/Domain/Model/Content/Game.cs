@@ -24,8 +24,7 @@ namespace Portal.Core.Domain.Model.Content
                 return false;
             }
 
-            // With no operator declared on Game or ContentBase, this compares references, not IDs.
-            return this == (Game) g2;
+            return this.ID == ((Game) g2).ID;
         }
 
         /// <summary>
