@@ -493,6 +493,7 @@ public sealed class SocialViewModel : INotifyPropertyChanged
             _selectedConversation = value;
             _selectedConversation?.MarkRead();
             OnPropertyChanged();
+            OnPropertyChanged(nameof(TotalUnread));
             OnPropertyChanged(nameof(HasSelectedConversation));
             OnPropertyChanged(nameof(SelectedConversationName));
             OnPropertyChanged(nameof(CanSendTell));
@@ -653,6 +654,8 @@ public sealed class SocialViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(HasIgnored));
         OnPropertyChanged(nameof(IgnoredHeaderText));
         ResetPlayerPageAndNotify();
+        OnPropertyChanged(nameof(NearbyGroups));
+        OnPropertyChanged(nameof(HasNearby));
         return true;
     }
 
@@ -666,6 +669,8 @@ public sealed class SocialViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(HasIgnored));
         OnPropertyChanged(nameof(IgnoredHeaderText));
         ResetPlayerPageAndNotify();
+        OnPropertyChanged(nameof(NearbyGroups));
+        OnPropertyChanged(nameof(HasNearby));
         return true;
     }
 
@@ -788,6 +793,7 @@ public sealed class SocialViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(ClassFilter));
         OnPropertyChanged(nameof(GuildFilter));
         OnPropertyChanged(nameof(FactionFilter));
+        NotifyPlayerPaging();
         RecentActivity.Clear();
         OnPropertyChanged(nameof(HasRecentActivity));
         foreach (var friend in Friends)
