@@ -56,8 +56,9 @@ public class SyncController : ControllerBase
     [Authorize(Roles = "OutletUser")]
     public async Task<IActionResult> RegisterDevice()
     {
+        // The class-level AllowAnonymous overrides the role in the attribute above, so it is checked here.
         var user = await _users.GetUserAsync(User);
-        if (user is null || user.OutletID is null)
+        if (user is null || user.OutletID is null || !User.IsInRole("OutletUser"))
             return Forbid();
 
         var token = new DeviceToken { OutletID = user.OutletID.Value, GroupID = user.GroupID };
@@ -339,6 +340,7 @@ public class SyncController : ControllerBase
                 existing.WholesaleQty = row.WholesaleQty; existing.WholeSaleAmount = row.WholeSaleAmount;
                 existing.RetailSaleQty = row.RetailSaleQty; existing.RetailSaleAmount = row.RetailSaleAmount;
                 existing.ClosingStock = row.ClosingStock; existing.IsClosed = row.IsClosed;
+                existing.RetailRate = row.RetailRate; existing.PurchaseRate = row.PurchaseRate; existing.AROED = row.AROED;
                 existing.UpdatedAtUtc = row.UpdatedAtUtc;
             }
 
@@ -371,6 +373,12 @@ public class SyncController : ControllerBase
                     BottlesQty = row.BottlesQty, InvoiceRate = row.InvoiceRate, Amount = row.Amount,
                     AROED = row.AROED, TCS = row.TCS, IsSynced = true, UpdatedAtUtc = row.UpdatedAtUtc,
                 });
+            }
+            else if (existing.OutletID == outletId && row.UpdatedAtUtc > existing.UpdatedAtUtc)
+            {
+                existing.OBStock = row.OBStock; existing.BoxQty = row.BoxQty; existing.BottlesQty = row.BottlesQty;
+                existing.InvoiceRate = row.InvoiceRate; existing.Amount = row.Amount; existing.AROED = row.AROED;
+                existing.TCS = row.TCS; existing.UpdatedAtUtc = row.UpdatedAtUtc;
             }
 
             results.Add(new SyncRowResult { SyncId = row.SyncId, Accepted = true });
@@ -437,6 +445,11 @@ public class SyncController : ControllerBase
                     RelatedOutletID = row.RelatedOutletID, Reason = row.Reason, CreatedAt = row.CreatedAt,
                     IsSynced = true, UpdatedAtUtc = row.UpdatedAtUtc,
                 });
+            }
+            else if (existing.OutletID == outletId && row.UpdatedAtUtc > existing.UpdatedAtUtc)
+            {
+                existing.Direction = row.Direction; existing.Qty = row.Qty; existing.RelatedOutletID = row.RelatedOutletID;
+                existing.Reason = row.Reason; existing.UpdatedAtUtc = row.UpdatedAtUtc;
             }
 
             results.Add(new SyncRowResult { SyncId = row.SyncId, Accepted = true });
