@@ -14,9 +14,9 @@ public class OperationsTests : IClassFixture<PortalFactory>
     public OperationsTests(PortalFactory factory) => _factory = factory;
 
     /// <summary>Reads the inputs of a page as a user's browser would post them, changes some, and posts.</summary>
-    internal static async Task<HttpResponseMessage> SubmitAsync(HttpClient client, string page, string action, Dictionary<string, string> changes)
+    internal static async Task<HttpResponseMessage> SubmitAsync(HttpClient client, string page, string action, Dictionary<string, string> changes, string? html = null)
     {
-        var html = await client.GetStringAsync(page);
+        html ??= await client.GetStringAsync(page);
         var fields = new Dictionary<string, string>();
         foreach (Match m in Regex.Matches(html, @"<input[^>]*\bname=""([^""]+)""[^>]*\bvalue=""([^""]*)"""))
             fields[m.Groups[1].Value] = WebUtility.HtmlDecode(m.Groups[2].Value);
@@ -40,12 +40,19 @@ public class OperationsTests : IClassFixture<PortalFactory>
     public async Task Daily_sheet_save_writes_total_and_closing_by_the_formula()
     {
         var (outlet, _, client) = await OutletUserAsync("DsSave");
+        var unsaved = await client.GetStringAsync("/Operations/DailySheet?date=" + D);
         var response = await SubmitAsync(client, "/Operations/DailySheet?date=" + D, "/Operations/DailySheet", new()
         {
             ["Rows[0].PurchaseQty"] = "5", ["Rows[0].AddQty"] = "3", ["Rows[0].LessQty"] = "1",
             ["Rows[0].WholesaleQty"] = "2", ["Rows[0].RetailSaleQty"] = "4",
         });
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
+        // Saving the page as first loaded again (its row still ID 0) updates the same sheet.
+        await SubmitAsync(client, "", "/Operations/DailySheet", new()
+        {
+            ["Rows[0].PurchaseQty"] = "5", ["Rows[0].AddQty"] = "3", ["Rows[0].LessQty"] = "1",
+            ["Rows[0].WholesaleQty"] = "2", ["Rows[0].RetailSaleQty"] = "4",
+        }, unsaved);
         var sheet = await SheetAsync(outlet.OutletID, Day);
         Assert.Equal(17m, sheet.Total);          // 10 + 5 + 3 - 1
         Assert.Equal(11m, sheet.ClosingStock);   // 17 - 2 - 4
@@ -70,6 +77,7 @@ public class OperationsTests : IClassFixture<PortalFactory>
     [InlineData("InvPur", "/Operations/Purchase", true, "In", "Selected item is not assigned to your outlet.")]
     [InlineData("InvTrf", "/Operations/StockTransfer", true, "In", "Selected item is not assigned to your outlet.")]
     [InlineData("InvDir", "/Operations/StockTransfer", false, "Sideways", "Direction must be In or Out.")]
+    [InlineData("InvRel", "/Operations/StockTransfer", false, "In", "Select another outlet of your group.")]
     public async Task Invalid_entry_shows_its_error_on_the_form_and_saves_nothing(string name, string url, bool foreignItem, string direction, string error)
     {
         var (outlet, item, client) = await OutletUserAsync(name);
@@ -86,6 +94,7 @@ public class OperationsTests : IClassFixture<PortalFactory>
         {
             ["ItemID"] = itemId.ToString(), ["PurchaseDate"] = D, ["BoxQty"] = "1", ["InvoiceRate"] = "100",
             ["TransferDate"] = D, ["Direction"] = direction, ["Qty"] = "2", ["Reason"] = "test",
+            ["RelatedOutletID"] = name == "InvRel" ? (await _factory.SeedOutletAsync("InvRelOther")).Outlet.OutletID.ToString() : "",
         });
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Contains(error, await response.Content.ReadAsStringAsync());
@@ -141,6 +150,20 @@ public class OperationsTests : IClassFixture<PortalFactory>
     }
 
     [Fact]
+    public async Task Wholesale_save_after_a_transfer_made_the_days_sheet_keeps_the_transfer()
+    {
+        var (outlet, item, client) = await OutletUserAsync("WhsTrf");
+        var unsaved = await client.GetStringAsync("/Operations/WholesaleEntry?date=" + D);
+        await SubmitAsync(client, "/Operations/StockTransfer", "/Operations/StockTransfer", new()
+        {
+            ["ItemID"] = item.ItemID.ToString(), ["TransferDate"] = D, ["Direction"] = "In", ["Qty"] = "4", ["Reason"] = "move",
+        });
+        await SubmitAsync(client, "", "/Operations/WholesaleEntry", new() { ["Rows[0].WholesaleQty"] = "2", ["Rows[0].WholesaleRate"] = "120" }, unsaved);
+        var sheet = await SheetAsync(outlet.OutletID, Day);
+        Assert.Equal((4m, 2m, 14m, 12m), (sheet.AddQty, sheet.WholesaleQty, sheet.Total, sheet.ClosingStock));
+    }
+
+    [Fact]
     public async Task Cash_entry_shows_expected_cash_and_variance()
     {
         var (outlet, item, client) = await OutletUserAsync("Cash");
@@ -191,6 +214,9 @@ public class OperationsTests : IClassFixture<PortalFactory>
         var json = await response.Content.ReadAsStringAsync();
         Assert.Contains("\"obStock\":10", json);
         Assert.Contains("\"retailRate\":150", json);
+        var other = await _factory.SeedOutletAsync("JsonOther");
+        var foreign = await client.GetStringAsync($"/Operations/GetDailySheetDefaults?outletId={other.Outlet.OutletID}&itemId={other.Item.ItemID}&date={D}");
+        Assert.Contains("\"obStock\":0", foreign);
     }
 }
 

@@ -100,6 +100,10 @@ namespace Portal.Web.Controllers
             if (model.Direction != "In" && model.Direction != "Out")
                 ModelState.AddModelError(nameof(StockTransferViewModel.Direction), "Direction must be In or Out.");
 
+            // The other outlet, when given, must be one the form offers: another active outlet of the group.
+            if (model.RelatedOutletID is int related && !await _db.Outlets.AnyAsync(o => o.OutletID == related && o.GroupID == groupId && o.IsActive && o.OutletID != outletId))
+                ModelState.AddModelError(nameof(StockTransferViewModel.RelatedOutletID), "Select another outlet of your group.");
+
             // Lookups are reloaded before the form is shown again, because the dropdown data is
             // not posted back.
             if (!ModelState.IsValid)

@@ -43,12 +43,14 @@ public partial class OperationsController : Controller
             }
 
             var sheet = row.ID > 0 ? await _db.DailySheets.FindAsync(row.ID) : null;
-            // A sheet ID that belongs to another outlet is treated as absent, so a new record is
-            // added for this outlet instead of editing the other outlet's sheet.
+            // A sheet ID that belongs to another outlet is treated as absent, so this outlet's own
+            // sheet for the item and day is edited, or else a new record is added, instead of
+            // editing the other outlet's sheet.
             if (sheet != null && sheet.OutletID != outletId)
             {
                 sheet = null;
             }
+            sheet ??= await _db.DailySheets.FirstOrDefaultAsync(ds => ds.OutletID == outletId && ds.ItemID == row.ItemID && ds.EntryDate == model.EntryDate);
 
             // Closed days are never changed.
             if (sheet?.IsClosed == true)
@@ -87,12 +89,12 @@ public partial class OperationsController : Controller
             else
             {
                 // Only the wholesale figures and the derived totals are overwritten; the stored
-                // opening, purchase, add, less and retail values stay as they were, while Total
-                // and ClosingStock come from the posted row.
+                // opening, purchase, add, less and retail values stay as they were, and Total and
+                // ClosingStock are worked out from them.
                 sheet.WholesaleQty = row.WholesaleQty;
                 sheet.WholeSaleAmount = row.WholesaleQty * row.WholesaleRate;
-                sheet.Total = total;
-                sheet.ClosingStock = closingStock;
+                sheet.Total = sheet.OBStock + sheet.PurchaseQty + sheet.AddQty - sheet.LessQty;
+                sheet.ClosingStock = sheet.Total - sheet.WholesaleQty - sheet.RetailSaleQty;
                 // Clearing the flag queues the edited sheet for syncing again.
                 sheet.IsSynced = false;
                 sheet.UpdatedAtUtc = DateTime.UtcNow;

@@ -36,14 +36,16 @@ public partial class OperationsController : Controller
             // user.
             if (!validSet.Contains(row.ItemID)) continue;
 
-            // Rows with ID 0 or less, or whose ID is not found, fall through to the insert branch
-            // as new rows; this is also how a blank sheet is first saved.
+            // Rows with ID 0 or less, or whose ID is not found, update the outlet's saved sheet for
+            // the item and day if there is one, else fall through to the insert branch as new rows;
+            // this is also how a blank sheet is first saved.
             var existing = row.ID > 0
                 ? await _db.DailySheets.FindAsync(row.ID)
                 : null;
 
             // Verify ownership
             if (existing is not null && existing.OutletID != outletId) existing = null;
+            existing ??= await _db.DailySheets.FirstOrDefaultAsync(ds => ds.OutletID == outletId && ds.ItemID == row.ItemID && ds.EntryDate == model.EntryDate);
 
             // Never modify a closed row
             if (existing?.IsClosed == true) continue;
@@ -59,8 +61,8 @@ public partial class OperationsController : Controller
                 .Select(w => w.WholesaleRate)
                 .FirstOrDefaultAsync();
 
-            // A row owned by another outlet was reset to null above, so its posted values become a
-            // new row for this outlet rather than an update.
+            // A row owned by another outlet was reset to null above, so its posted values go to
+            // this outlet's own row for the item and day, or a new one, rather than the other's.
             if (existing is null)
             {
                 _db.DailySheets.Add(new DailySheet

@@ -10,6 +10,10 @@ namespace Portal.Web.Controllers
         // ═══════════════════════════════════════
         public async Task<DailySheetDefaults> GetDailySheetDefaults(int outletId, int itemId, DateTime date)
         {
+            // Only the caller's own outlet is read; another outlet's id gets empty defaults.
+            if ((await _users.GetUserAsync(User))?.OutletID != outletId)
+                return new DailySheetDefaults();
+
             // Check if daily sheet exists for this date
             var existing = await _db.DailySheets
                 .FirstOrDefaultAsync(ds => ds.OutletID == outletId && ds.ItemID == itemId && ds.EntryDate == date);
