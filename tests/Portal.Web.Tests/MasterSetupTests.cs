@@ -133,7 +133,8 @@ public class MasterSetupTests : IClassFixture<PortalFactory>
         var rates = await _factory.WithDbAsync((db, _) => db.RetailRates.Where(r => r.OutletID == seed.Outlet.OutletID && r.ItemID != seed.Item.ItemID)
             .OrderBy(r => r.ItemID).ToListAsync());
         Assert.Equal([(150m, 12m), (40.5m, 24m)], rates.Select(r => (r.RetailRate, r.OpeningStock)));
-        Assert.Equal(3, await _factory.WithDbAsync((db, _) => db.OutletItems.CountAsync(o => o.OutletID == seed.Outlet.OutletID)));
+        Assert.Equal([1, 2, 3], await _factory.WithDbAsync((db, _) => db.OutletItems.Where(o => o.OutletID == seed.Outlet.OutletID)
+            .OrderBy(o => o.ItemID).Select(o => o.ItemPosition).ToListAsync()));
         Assert.Contains($"Items set for outlet ID {seed.Outlet.OutletID}", await DashboardAsync(admin));
         var sheet = await (await _factory.SignInAsync("siuser")).GetStringAsync("/Operations/DailySheet");
         Assert.Contains("Si Gold 750ml", sheet);

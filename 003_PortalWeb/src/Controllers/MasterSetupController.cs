@@ -345,10 +345,9 @@ namespace Portal.Web.Controllers
                 return View(model);
             }
 
-            // Positions count only the items newly added in this request and start again at 1 on
-            // every post. For example, adding two new items to an outlet that already has items
-            // gives them positions 1 and 2 again.
-            int position = 1;
+            // New items are placed after the outlet's last position. For example, adding two new
+            // items to an outlet whose items hold positions 1 to 3 gives them positions 4 and 5.
+            int position = (await _db.OutletItems.Where(x => x.OutletID == model.OutletID).MaxAsync(x => (int?)x.ItemPosition) ?? 0) + 1;
             foreach (var row in model.Items.Where(r => r.IsSelected))
             {
                 // Each row triggers its own existence query. New entries are still held in memory
