@@ -42,7 +42,7 @@ public class ReportsFactory : PortalFactory
                 new CashEntry { GroupID = gb, OutletID = ob, EntryDate = d10, Expenses = 10 });
             db.StockTransfers.AddRange(
                 new StockTransfer { GroupID = ga, OutletID = oa, ItemID = i1, TransferDate = d10, Direction = "Out", Qty = 1 },
-                new StockTransfer { GroupID = ga, OutletID = oa, ItemID = i2, TransferDate = d11, Direction = "In", Qty = 2 });
+                new StockTransfer { GroupID = ga, OutletID = oa, ItemID = i2, TransferDate = d11.AddHours(14), Direction = "In", Qty = 2 });
             await db.SaveChangesAsync();
             return await CreateUserAsync(users, "repadmin", "GroupSuperAdmin", ga);
         });
@@ -136,8 +136,11 @@ public class ReportsTests : IClassFixture<ReportsFactory>
     public async Task Transaction_summary_counts_each_outlets_entries()
     {
         var page = await AsPlatformAsync("/Reports/TransactionSummary?" + March);
-        Assert.Contains("<tr><td>RepA Outlet</td><td>2</td><td>4200.00</td><td>1</td><td>1760.00</td><td>1250.00</td><td>2</td><td>2</td></tr>", page);
+        Assert.Contains("<tr><td>RepA Outlet</td><td>2</td><td>4200.00</td><td>3</td><td>1760.00</td><td>1250.00</td><td>2</td><td>2</td></tr>", page);
         Assert.Contains("<tr><td>RepB Outlet</td><td>1</td><td>500.00</td><td>1</td><td>0.00</td><td>300.00</td><td>0</td><td>1</td></tr>", page);
+        // The 14:00 transfer on the 11th counts when the range ends on the 11th.
+        var lastDay = await AsPlatformAsync("/Reports/TransactionSummary?from=2025-03-11&to=2025-03-11");
+        Assert.Contains("<tr><td>RepA Outlet</td><td>0</td><td>0.00</td><td>1</td><td>0.00</td><td>450.00</td><td>1</td><td>1</td></tr>", lastDay);
     }
 
     [Fact]

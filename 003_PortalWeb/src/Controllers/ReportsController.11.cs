@@ -18,9 +18,9 @@ public partial class ReportsController : Controller
         // given.
         await LoadOutletFilterAsync(outletId);
 
-        // Truncated to midnight on both ends, so the <= dateTo filters below admit only rows
-        // stamped exactly at midnight on the last day; a from later than to yields no rows and no
-        // error.
+        // Truncated to midnight on both ends; the filters below run up to midnight after dateTo, so
+        // rows stamped at any time on the last day count. A from later than to yields no rows and
+        // no error.
         var dateFrom = (from ?? DateTime.Today.AddDays(-30)).Date;
         var dateTo   = (to   ?? DateTime.Today).Date;
 
@@ -41,7 +41,7 @@ public partial class ReportsController : Controller
         var purchases = await _db.Purchases
             .Where(p => scopedOutletIds.Contains(p.OutletID)
                      && p.PurchaseDate >= dateFrom
-                     && p.PurchaseDate <= dateTo)
+                     && p.PurchaseDate < dateTo.AddDays(1))
             .GroupBy(p => p.OutletID)
             .Select(g => new { OutletID = g.Key, Count = g.Count(), Amount = g.Sum(p => p.Amount) })
             .ToListAsync();
@@ -51,15 +51,15 @@ public partial class ReportsController : Controller
         var dailySheets = await _db.DailySheets
             .Where(ds => scopedOutletIds.Contains(ds.OutletID)
                       && ds.EntryDate >= dateFrom
-                      && ds.EntryDate <= dateTo)
+                      && ds.EntryDate < dateTo.AddDays(1))
             .GroupBy(ds => ds.OutletID)
-            .Select(g => new { OutletID = g.Key, Wholesale = g.Sum(ds => ds.WholeSaleAmount), Retail = g.Sum(ds => ds.RetailSaleAmount) })
+            .Select(g => new { OutletID = g.Key, Count = g.Count(), Wholesale = g.Sum(ds => ds.WholeSaleAmount), Retail = g.Sum(ds => ds.RetailSaleAmount) })
             .ToListAsync();
 
         var transfers = await _db.StockTransfers
             .Where(t => scopedOutletIds.Contains(t.OutletID)
                      && t.TransferDate >= dateFrom
-                     && t.TransferDate <= dateTo)
+                     && t.TransferDate < dateTo.AddDays(1))
             .GroupBy(t => t.OutletID)
             .Select(g => new { OutletID = g.Key, Count = g.Count() })
             .ToListAsync();
@@ -67,7 +67,7 @@ public partial class ReportsController : Controller
         var cashEntries = await _db.CashEntries
             .Where(c => scopedOutletIds.Contains(c.OutletID)
                      && c.EntryDate >= dateFrom
-                     && c.EntryDate <= dateTo)
+                     && c.EntryDate < dateTo.AddDays(1))
             .GroupBy(c => c.OutletID)
             .Select(g => new { OutletID = g.Key, Count = g.Count() })
             .ToListAsync();
@@ -91,7 +91,7 @@ public partial class ReportsController : Controller
                     OutletName        = outlet?.OutletName ?? $"Outlet {outletIdKey}",
                     PurchaseCount     = pur?.Count    ?? 0,
                     PurchaseAmt       = pur?.Amount   ?? 0,
-                    DailySheetCount   = dailySheets.Any(d => d.OutletID == outletIdKey) ? 1 : 0,
+                    DailySheetCount   = ds?.Count     ?? 0,
                     WholesaleAmt      = ds?.Wholesale ?? 0,
                     RetailAmt         = ds?.Retail    ?? 0,
                     StockTransferCount = tf?.Count    ?? 0,
