@@ -65,8 +65,8 @@ public partial class ReportsController : Controller
     private async Task<IQueryable<OutletMaster>> ScopedOutletsAsync()
     {
         var q = _db.Outlets.Where(o => o.IsActive);
-        // A GroupSuperAdmin whose user has no GroupID keeps the unfiltered set of all active
-        // outlets.
+        // A GroupSuperAdmin sees the outlets of the user's GroupID; a user with no group (0) sees
+        // none.
         if (User.IsInRole("GroupSuperAdmin"))
         {
             var caller = await _users.GetUserAsync(User);

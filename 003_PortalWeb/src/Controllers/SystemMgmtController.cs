@@ -364,8 +364,8 @@ public class SystemMgmtController : Controller
             return View(new CategoryMaster { LiquorGroupID = liquorGroupId, DisplayOrder = displayOrder });
         }
 
-        // The duplicate check compares the name as typed, but the name is stored trimmed.
-        var exists = await _db.Categories.AnyAsync(c => c.CategoryName == categoryName);
+        // The duplicate check compares the trimmed name, as it is stored.
+        var exists = await _db.Categories.AnyAsync(c => c.CategoryName == categoryName.Trim());
         if (exists)
         {
             TempData["ErrorMessage"] = "A category with that name already exists.";
