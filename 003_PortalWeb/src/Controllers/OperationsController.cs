@@ -183,6 +183,7 @@ public class OperationsController : Controller
         var today  = DateTime.Today;
         var items  = await _db.OutletItemMasters
             .Where(oi => oi.OutletID == outletId)
+            .Include(oi => oi.Item)!.ThenInclude(i => i!.Brand)
             .OrderBy(oi => oi.ItemID)
             .ToListAsync();
 
@@ -266,9 +267,10 @@ public class OperationsController : Controller
 
         var outletId = user.OutletID.Value;
         var rows = (model.Rows ?? new List<WholesaleSalesEntryRow>())
-            .Where(r => r.SalesBillNo?.Trim() is not null && r.Qty > 0)
+            .Where(r => !string.IsNullOrWhiteSpace(r.SalesBillNo) && r.Qty > 0)
             .ToList();
 
+        var recorded = 0;
         foreach (var r in rows)
         {
             var itemMaster = await _db.OutletItemMasters
@@ -288,6 +290,7 @@ public class OperationsController : Controller
                 WholesaleRate = r.WholesaleRate,
                 InvoiceAmount = r.InvoiceAmount
             });
+            recorded++;
 
             // Decrement on-demand stock
             var od = await _db.OnDemandStocks.FirstOrDefaultAsync(o => o.OutletItemMasterID == itemMaster.OutletItemMasterID);
@@ -295,7 +298,7 @@ public class OperationsController : Controller
         }
 
         await _db.SaveChangesAsync();
-        TempData["SuccessMessage"] = $"Wholesale entry saved. {rows.Count} line(s) recorded.";
+        TempData["SuccessMessage"] = $"Wholesale entry saved. {recorded} line(s) recorded.";
         return RedirectToAction(nameof(WholesaleEntry));
     }
 
@@ -438,6 +441,8 @@ public class OperationsController : Controller
         var user = await _users.GetUserAsync(User);
         if (user?.OutletID is null) return Forbid();
         var outletId = user.OutletID.Value;
+        if (!await _db.OutletItemMasters.AnyAsync(oi => oi.OutletID == outletId && oi.ItemID == model.ItemID)
+            || !await _db.Outlets.AnyAsync(o => o.OutletID == model.ToOutletID && o.GroupID == user.GroupID && o.IsActive && o.OutletID != outletId)) return Forbid();
 
         await _db.StockTransfers.AddAsync(new StockTransfer { OutletID = outletId, ItemID = model.ItemID, TransferDate = model.TransferDate, Quantity = model.Quantity, TransferToOutletID = model.ToOutletID, TransferType = (StockTransferType)model.TransferType });
         await _db.SaveChangesAsync();
@@ -488,7 +493,7 @@ public class OperationsController : Controller
         foreach (var item in items)
         {
             var prev = repRows.FirstOrDefault(p => p.ItemID == item.ItemID);
-            if (prev is not null) item.PreviousQty = prev.Quantity;
+            if (prev is not null) item.PreviousQty = prev.PriorDayPurchaseQty;
         }
 
         return View(new ImportPurchaseViewModel
@@ -501,7 +506,7 @@ public class OperationsController : Controller
                 ItemName = r.OutletItemMaster?.Item?.Brand?.BrandName + " " + r.OutletItemMaster?.Item?.BottleMl + "ml",
                 InvoiceRate = r.OutletItemMaster?.Item?.InvoiceRate ?? 0,
                 AROED = r.OutletItemMaster?.Item?.AROED ?? 0,
-                PreviousQty = r.Quantity
+                PreviousQty = r.PriorDayPurchaseQty
             }).ToList()
         });
     }

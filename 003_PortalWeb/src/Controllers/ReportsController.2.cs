@@ -160,9 +160,9 @@ public partial class ReportsController : Controller
         var ordered = await _context.DailySheetRows.OrderBy(r => r.RowGroup).ThenBy(r => r.SortOrder).ToListAsync();
 
         var rowCodes = ordered.Select(r => r.RowCode).ToList();
-        // Columns are every row code followed by the three extra columns, which the totals loop
-        // then walks in that order.
-        var colCodes = rowCodes.Concat(new[] { "EXPENSES", "WELFARE_FUND", "MA_YASIL_ZATH" }).ToList();
+        // Columns are the five value columns of each row, which the totals loop then walks in that
+        // order, summing each over every row code.
+        var colCodes = new[] { "SALES", "STOCK", "EXPENSES", "WELFARE_FUND", "MA_YASIL_ZATH" }.ToList();
 
         var matrix = new Dictionary<string, decimal>();
         foreach (var r in ordered)

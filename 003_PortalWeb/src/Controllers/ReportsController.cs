@@ -401,7 +401,7 @@ public class ReportsController : Controller
         // GroupID is part of the key so two groups with the same name stay separate. Each
         // group/outlet pair becomes one row with its summed quantity and value.
         var rows = sheets
-            .GroupBy(ds => new { ds.Outlet.GroupID, ds.Outlet.Group.GroupName, ds.OutletID, ds.Outlet.OutletName })
+            .GroupBy(ds => new { ds.Outlet.GroupID, GroupName = ds.Outlet.Group?.GroupName ?? "Unknown", ds.OutletID, ds.Outlet.OutletName })
             .Select(g => new GroupwiseClosingStockRow
             {
                 GroupName = g.Key.GroupName,
