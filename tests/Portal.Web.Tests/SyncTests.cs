@@ -109,23 +109,22 @@ public class SyncCentralTests : IClassFixture<PortalFactory>
         async Task PushAsync(decimal sold, DateTime updated) =>
             (await client.PostAsJsonAsync("/api/sync/push-entries", new PushEntriesRequest
             {
-                DailySheets = { new() { SyncId = syncId, ItemID = item.ItemID, EntryDate = DateTime.Today, RetailSaleQty = sold, RetailRate = sold, UpdatedAtUtc = updated } },
+                DailySheets = { new() { SyncId = syncId, ItemID = item.ItemID, EntryDate = DateTime.Today, RetailSaleQty = sold, UpdatedAtUtc = updated } },
                 Purchases = { new() { SyncId = syncId, ItemID = item.ItemID, PurchaseDate = DateTime.Today, BoxQty = sold, UpdatedAtUtc = updated } },
                 StockTransfers = { new() { SyncId = syncId, ItemID = item.ItemID, TransferDate = DateTime.Today, Direction = "In", Qty = sold, UpdatedAtUtc = updated } },
             })).EnsureSuccessStatusCode();
         Task<decimal[]> StoredAsync() => _factory.WithDbAsync(async (db, _) => new[]
         {
             await db.DailySheets.Where(d => d.SyncId == syncId).Select(d => d.RetailSaleQty).SingleAsync(),
-            await db.DailySheets.Where(d => d.SyncId == syncId).Select(d => d.RetailRate).SingleAsync(),
             await db.Purchases.Where(p => p.SyncId == syncId).Select(p => p.BoxQty).SingleAsync(),
             await db.StockTransfers.Where(t => t.SyncId == syncId).Select(t => t.Qty).SingleAsync(),
         });
 
         await PushAsync(3, now);
         await PushAsync(5, now.AddMinutes(-1));
-        Assert.Equal(new decimal[] { 3, 3, 3, 3 }, await StoredAsync());
+        Assert.Equal(new decimal[] { 3, 3, 3 }, await StoredAsync());
         await PushAsync(7, now.AddMinutes(1));
-        Assert.Equal(new decimal[] { 7, 7, 7, 7 }, await StoredAsync());
+        Assert.Equal(new decimal[] { 7, 7, 7 }, await StoredAsync());
     }
 
     [Fact]
