@@ -48,7 +48,7 @@ public class SyncCentralTests : IClassFixture<PortalFactory>
         Assert.Equal(HttpStatusCode.Forbidden, anonymous.StatusCode);
         await _factory.WithDbAsync((_, users) => PortalFactory.CreateUserAsync(users, "regadmin", "GroupSuperAdmin", outlet.GroupID, outlet.OutletID));
         var notOutletUser = await (await _factory.SignInAsync("regadmin")).PostAsync("/api/sync/register-device", null);
-        Assert.NotEqual(HttpStatusCode.OK, notOutletUser.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, notOutletUser.StatusCode);
     }
 
     [Theory]
