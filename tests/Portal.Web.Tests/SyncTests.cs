@@ -77,7 +77,7 @@ public class SyncCentralTests : IClassFixture<PortalFactory>
     }
 
     [Fact]
-    public async Task Push_rejects_an_item_not_assigned_to_the_outlet_and_a_bad_direction()
+    public async Task Push_rejects_an_item_not_assigned_to_the_outlet_a_bad_direction_and_another_groups_outlet()
     {
         var (outlet, item, _, token) = await SeedWithTokenAsync("Rej");
         var other = await _factory.SeedOutletAsync("RejOther");
@@ -88,13 +88,14 @@ public class SyncCentralTests : IClassFixture<PortalFactory>
             {
                 new() { SyncId = Guid.NewGuid(), ItemID = item.ItemID, TransferDate = DateTime.Today, Direction = "Sideways", Qty = 1 },
                 new() { SyncId = Guid.NewGuid(), ItemID = item.ItemID, TransferDate = DateTime.Today, Direction = "Out", Qty = 2 },
+                new() { SyncId = Guid.NewGuid(), ItemID = item.ItemID, TransferDate = DateTime.Today, Direction = "Out", Qty = 3, RelatedOutletID = other.Outlet.OutletID },
             },
         };
 
         var result = await (await TokenClient(token).PostAsJsonAsync("/api/sync/push-entries", request)).Content.ReadFromJsonAsync<PushEntriesResponse>();
 
         Assert.Equal("Item not assigned to this outlet.", Assert.Single(result!.Purchases).Error);
-        Assert.Equal(new[] { "Invalid direction.", null }, result.StockTransfers.Select(r => r.Error));
+        Assert.Equal(new[] { "Invalid direction.", null, "Other outlet not in this group." }, result.StockTransfers.Select(r => r.Error));
         var stored = await _factory.WithDbAsync((db, _) => db.StockTransfers.Where(s => s.OutletID == outlet.OutletID).Select(s => s.Direction).ToListAsync());
         Assert.Equal("Out", Assert.Single(stored));
     }

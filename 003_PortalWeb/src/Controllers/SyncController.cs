@@ -434,6 +434,11 @@ public class SyncController : ControllerBase
                 results.Add(new SyncRowResult { SyncId = row.SyncId, Accepted = false, Error = "Invalid direction." });
                 continue;
             }
+            if (row.RelatedOutletID is int related && !await _db.Outlets.AnyAsync(o => o.OutletID == related && o.GroupID == groupId && o.OutletID != outletId))
+            {
+                results.Add(new SyncRowResult { SyncId = row.SyncId, Accepted = false, Error = "Other outlet not in this group." });
+                continue;
+            }
 
             var existing = await _db.StockTransfers.FirstOrDefaultAsync(s => s.SyncId == row.SyncId);
             if (existing is null)
