@@ -41,18 +41,15 @@ public class OperationsTests : IClassFixture<PortalFactory>
     {
         var (outlet, _, client) = await OutletUserAsync("DsSave");
         var unsaved = await client.GetStringAsync("/Operations/DailySheet?date=" + D);
-        var response = await SubmitAsync(client, "/Operations/DailySheet?date=" + D, "/Operations/DailySheet", new()
+        var changes = new Dictionary<string, string>
         {
             ["Rows[0].PurchaseQty"] = "5", ["Rows[0].AddQty"] = "3", ["Rows[0].LessQty"] = "1",
             ["Rows[0].WholesaleQty"] = "2", ["Rows[0].RetailSaleQty"] = "4",
-        });
+        };
+        var response = await SubmitAsync(client, "", "/Operations/DailySheet", changes, unsaved);
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         // Saving the page as first loaded again (its row still ID 0) updates the same sheet.
-        await SubmitAsync(client, "", "/Operations/DailySheet", new()
-        {
-            ["Rows[0].PurchaseQty"] = "5", ["Rows[0].AddQty"] = "3", ["Rows[0].LessQty"] = "1",
-            ["Rows[0].WholesaleQty"] = "2", ["Rows[0].RetailSaleQty"] = "4",
-        }, unsaved);
+        await SubmitAsync(client, "", "/Operations/DailySheet", changes, unsaved);
         var sheet = await SheetAsync(outlet.OutletID, Day);
         Assert.Equal(17m, sheet.Total);          // 10 + 5 + 3 - 1
         Assert.Equal(11m, sheet.ClosingStock);   // 17 - 2 - 4
