@@ -30,13 +30,10 @@ namespace Portal.Core.Domain.Model.Handsets
 
         public OS OperatingSystem { get; set; }
 
-        /// <summary>
-        /// 240 by 320 matches DefaultValues.ScreenWidth and ScreenHeight.
-        /// </summary>
-        [DefaultValue(240)]
+        [DefaultValue(DefaultValues.ScreenWidth)]
         public int ScreenWidth { get; set; }
 
-        [DefaultValue(320)]
+        [DefaultValue(DefaultValues.ScreenHeight)]
         public int ScreenHeight { get; set; }
 
         public bool IsTouchScreen { get; set; }
