@@ -8,7 +8,7 @@ public sealed class SocialNearbyGroup
     /// <summary>
     /// Rows must not be null, since Count is read here.
     /// </summary>
-    public SocialNearbyGroup(string title, System.Collections.Generic.IReadOnlyList<global::Portal.State.SocialPlayerRow> rows)
+    public SocialNearbyGroup(string title, IReadOnlyList<SocialPlayerRow> rows)
     {
         Title = title;
         Rows = rows;
@@ -18,6 +18,6 @@ public sealed class SocialNearbyGroup
     }
 
     public string Title { get; }
-    public System.Collections.Generic.IReadOnlyList<global::Portal.State.SocialPlayerRow> Rows { get; }
+    public IReadOnlyList<SocialPlayerRow> Rows { get; }
     public int Count { get; }
 }
