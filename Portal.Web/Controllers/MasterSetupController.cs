@@ -26,7 +26,7 @@ namespace Portal.Web.Controllers
         private readonly IActivityLogService _log = log;
 
         // ─────────────────────────────────────────────────────────────
-        // 1. CREATE SUPER ADMIN (creates group + first admin user atomically)
+        // CREATE SUPER ADMIN (creates group + first admin user atomically)
         // ─────────────────────────────────────────────────────────────
 
         /// <summary>GET: Create Super Admin form. Platform admins only.</summary>
@@ -124,7 +124,7 @@ namespace Portal.Web.Controllers
         }
 
         // ─────────────────────────────────────────────────────────────
-        // 2. CREATE OUTLET
+        // CREATE OUTLET
         // ─────────────────────────────────────────────────────────────
 
         /// <summary>GET: Create Outlet form.</summary>
@@ -178,7 +178,7 @@ namespace Portal.Web.Controllers
         }
 
         // ─────────────────────────────────────────────────────────────
-        // 3. CREATE USER (non-SuperAdmin)
+        // CREATE USER (non-SuperAdmin)
         // ─────────────────────────────────────────────────────────────
 
         /// <summary>GET: Create User form.</summary>
@@ -238,7 +238,7 @@ namespace Portal.Web.Controllers
         }
 
         // ─────────────────────────────────────────────────────────────
-        // 4. CREATE BRAND (with items + prices)
+        // CREATE BRAND (with items + prices)
         // ─────────────────────────────────────────────────────────────
 
         /// <summary>GET: Create Brand form — loads category list for dropdown.</summary>
@@ -307,7 +307,7 @@ namespace Portal.Web.Controllers
         }
 
         // ─────────────────────────────────────────────────────────────
-        // 5. SET ITEMS FOR OUTLET
+        // SET ITEMS FOR OUTLET
         // ─────────────────────────────────────────────────────────────
 
         /// <summary>GET: Set Items For Outlet form.</summary>
@@ -401,7 +401,7 @@ namespace Portal.Web.Controllers
         }
 
         // ─────────────────────────────────────────────────────────────
-        // 6. WHOLESALE RATE
+        // WHOLESALE RATE
         // ─────────────────────────────────────────────────────────────
 
         /// <summary>GET: Wholesale Rate entry form.</summary>

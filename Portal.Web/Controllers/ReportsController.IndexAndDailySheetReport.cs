@@ -37,7 +37,7 @@ namespace Portal.Web.Controllers
             ViewBag.Outlets = new SelectList(scoped, "OutletID", "OutletName", selectedOutletId);
         }
 
-        // --------------- 2-B.1 Daily Sheet Report ---------------
+        // --------------- Daily Sheet Report ---------------
 
         [HttpGet]
         public async Task<IActionResult> DailySheetReport(int? outletId, DateTime? date)

@@ -46,7 +46,7 @@ public class ReportsController : Controller
         return q.Where(o => o.GroupID == caller.GroupID);
     }
 
-    // --------------- 2-B.2 Purchase Summary ---------------
+    // --------------- Purchase Summary ---------------
 
     [HttpGet]
     public async Task<IActionResult> PurchaseSummary(int? outletId, DateTime? from, DateTime? to)
@@ -90,7 +90,7 @@ public class ReportsController : Controller
         });
     }
 
-    // --------------- 2-B.3 Gross Profit ---------------
+    // --------------- Gross Profit ---------------
 
     [HttpGet]
     public async Task<IActionResult> GrossProfit(int? outletId, DateTime? from, DateTime? to)
@@ -158,7 +158,7 @@ public class ReportsController : Controller
         });
     }
 
-    // --------------- 2-B.4 Net Profit ---------------
+    // --------------- Net Profit ---------------
 
     [HttpGet]
     public async Task<IActionResult> NetProfit(int? outletId, DateTime? from, DateTime? to)
@@ -245,7 +245,7 @@ public class ReportsController : Controller
         });
     }
 
-    // --------------- 2-B.5 Monthly Statement ---------------
+    // --------------- Monthly Statement ---------------
 
     [HttpGet]
     public async Task<IActionResult> MonthlyStatement(int? outletId, int? year, int? month)
@@ -333,7 +333,7 @@ public class ReportsController : Controller
         });
     }
 
-    // --------------- 2-B.6 Item-wise Closing Stock ---------------
+    // --------------- Item-wise Closing Stock ---------------
 
     [HttpGet]
     public async Task<IActionResult> ItemwiseClosingStock(int? outletId, DateTime? asOf)
@@ -380,7 +380,7 @@ public class ReportsController : Controller
         });
     }
 
-    // --------------- 2-B.7 Group-wise Closing Stock ---------------
+    // --------------- Group-wise Closing Stock ---------------
 
     [HttpGet]
     public async Task<IActionResult> GroupwiseClosingStock(DateTime? asOf)
@@ -420,7 +420,7 @@ public class ReportsController : Controller
         });
     }
 
-    // --------------- 2-B.8 Transaction Summary ---------------
+    // --------------- Transaction Summary ---------------
 
     [HttpGet]
     public async Task<IActionResult> TransactionSummary(int? outletId, DateTime? from, DateTime? to)
@@ -506,7 +506,7 @@ public class ReportsController : Controller
         });
     }
 
-    // --------------- 2-B.9 Brand-wise Report ---------------
+    // --------------- Brand-wise Report ---------------
 
     [HttpGet]
     public async Task<IActionResult> BrandwiseReport(DateTime? from, DateTime? to)
