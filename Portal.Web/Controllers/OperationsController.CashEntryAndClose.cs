@@ -34,21 +34,21 @@ public partial class OperationsController : Controller
         }
 
         var outletId = user.OutletID.Value;
-        var today = (date ?? DateTime.Today).Date;
+        var entryDate = (date ?? DateTime.Today).Date;
 
         var salesToday = (await _db.DailySheets
-            .Where(ds => ds.OutletID == outletId && ds.EntryDate == today)
+            .Where(ds => ds.OutletID == outletId && ds.EntryDate == entryDate)
             .Select(ds => ds.RetailSaleAmount)
             .ToListAsync()).Sum();
 
         var existing = await _db.CashEntries
-            .FirstOrDefaultAsync(c => c.OutletID == outletId && c.EntryDate == today);
+            .FirstOrDefaultAsync(c => c.OutletID == outletId && c.EntryDate == entryDate);
 
         var viewModel = new CashEntryViewModel
         {
             OutletID = outletId,
             GroupID = user.GroupID,
-            EntryDate = today,
+            EntryDate = entryDate,
             RetailSalesToday = salesToday,
             OpeningCash = existing?.OpeningCash ?? 0,
             CashDeposited = existing?.CashDeposited ?? 0,

@@ -16,7 +16,7 @@ public partial class OperationsController : Controller
 
         // The time part is dropped so the equality checks against EntryDate and PurchaseDate match
         // whole days. With no date given, the server's local today is used.
-        var today  = date?.Date ?? DateTime.Today;
+        var entryDate = date?.Date ?? DateTime.Today;
         var user   = await _users.GetUserAsync(User);
 
         // This also catches a user who could not be loaded, since a null user gives a null
@@ -46,10 +46,10 @@ public partial class OperationsController : Controller
             var sheet = await _db.DailySheets
                 .FirstOrDefaultAsync(ds => ds.OutletID == outletId
                     && ds.ItemID   == oi.ItemID
-                    && ds.EntryDate == today);
+                    && ds.EntryDate == entryDate);
 
-            var prevCs = await _db.DailySheets
-                .Where(ds => ds.OutletID == outletId && ds.ItemID == oi.ItemID && ds.EntryDate < today)
+            var previousClosing = await _db.DailySheets
+                .Where(ds => ds.OutletID == outletId && ds.ItemID == oi.ItemID && ds.EntryDate < entryDate)
                 .OrderByDescending(ds => ds.EntryDate)
                 .Select(ds => (decimal?)ds.ClosingStock)
                 .FirstOrDefaultAsync();
@@ -63,12 +63,12 @@ public partial class OperationsController : Controller
             // Opening stock comes from the most recent earlier sheet's closing stock for this
             // item, on any prior date, not only yesterday. Only when no earlier sheet exists does
             // it fall back to the opening stock in the retail rates, then to zero.
-            var obStock      = prevCs ?? ratesRow?.OpeningStock ?? 0m;
+            var obStock      = previousClosing ?? ratesRow?.OpeningStock ?? 0m;
             var retailRate   = ratesRow?.RetailRate ?? 0m;
 
             // Purchase qty: purchases for this day
             var purchaseQty = (await _db.Purchases
-                .Where(p => p.OutletID == outletId && p.ItemID == oi.ItemID && p.PurchaseDate == today)
+                .Where(p => p.OutletID == outletId && p.ItemID == oi.ItemID && p.PurchaseDate == entryDate)
                 .Select(p => p.BoxQty * 12 + p.BottlesQty)
                 .ToListAsync()).Sum();
 
@@ -97,7 +97,7 @@ public partial class OperationsController : Controller
                     RetailRate      = sheet.RetailRate,
                     PurchaseRate    = sheet.PurchaseRate,
                     AROED           = sheet.AROED,
-                    EntryDate       = today,
+                    EntryDate       = entryDate,
                 }
                 : new DailySheetRow
                 {
@@ -110,14 +110,14 @@ public partial class OperationsController : Controller
                     WholesaleRate = wholesaleRate,
                     PurchaseRate  = oi.Item.InvoiceRate,
                     AROED         = oi.Item.AROED,
-                    EntryDate     = today,
+                    EntryDate     = entryDate,
                 });
         }
 
         return View(new DailySheetViewModel
         {
             Rows       = rows,
-            EntryDate  = today,
+            EntryDate  = entryDate,
             OutletID   = outletId,
             GroupID    = user.GroupID,
         });

@@ -52,11 +52,11 @@ public partial class OperationsController : Controller
 
             // Net stock is opening plus purchases plus additions minus deductions, e.g. 10 + 5 + 2
             // - 1 = 16; closing then subtracts both sale types, e.g. 16 - 4 - 3 = 9.
-            var netWh  = row.OBStock + row.PurchaseQty + row.AddQty - row.LessQty;
-            var closing = netWh - row.WholesaleQty - row.RetailSaleQty;
+            var total = row.OBStock + row.PurchaseQty + row.AddQty - row.LessQty;
+            var closing = total - row.WholesaleQty - row.RetailSaleQty;
 
             // Look up wholesale rate
-            var wRate = await _db.WholesaleRates
+            var wholesaleRate = await _db.WholesaleRates
                 .Where(w => w.OutletID == outletId && w.ItemID == row.ItemID)
                 .Select(w => w.WholesaleRate)
                 .FirstOrDefaultAsync();
@@ -75,9 +75,9 @@ public partial class OperationsController : Controller
                     PurchaseQty   = row.PurchaseQty,
                     AddQty        = row.AddQty,
                     LessQty       = row.LessQty,
-                    Total         = netWh,
+                    Total         = total,
                     WholesaleQty  = row.WholesaleQty,
-                    WholeSaleAmount = row.WholesaleQty * wRate,
+                    WholeSaleAmount = row.WholesaleQty * wholesaleRate,
                     RetailSaleQty = row.RetailSaleQty,
                     RetailSaleAmount = row.RetailSaleQty * row.RetailRate,
                     RetailRate    = row.RetailRate,
@@ -92,9 +92,9 @@ public partial class OperationsController : Controller
                 existing.PurchaseQty    = row.PurchaseQty;
                 existing.AddQty         = row.AddQty;
                 existing.LessQty        = row.LessQty;
-                existing.Total          = netWh;
+                existing.Total          = total;
                 existing.WholesaleQty   = row.WholesaleQty;
-                existing.WholeSaleAmount= row.WholesaleQty * wRate;
+                existing.WholeSaleAmount= row.WholesaleQty * wholesaleRate;
                 existing.RetailSaleQty  = row.RetailSaleQty;
                 existing.RetailSaleAmount = row.RetailSaleQty * row.RetailRate;
                 existing.RetailRate     = row.RetailRate;
