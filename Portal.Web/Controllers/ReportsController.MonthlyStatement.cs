@@ -27,30 +27,30 @@ public partial class ReportsController : Controller
         // Every query is limited to scoped outlets, so an outletId outside scope yields no rows
         // rather than another outlet's data.
         var scopedIds = await (await ScopedOutletsAsync()).Select(o => o.OutletID).ToListAsync();
-        var invoices = _db.Purchases.Where(p => scopedIds.Contains(p.OutletID) && p.PurchaseDate >= start && p.PurchaseDate <= end);
+        var purchases = _db.Purchases.Where(p => scopedIds.Contains(p.OutletID) && p.PurchaseDate >= start && p.PurchaseDate <= end);
         var dailies = _db.DailySheets.Include(ds => ds.Outlet)
             .Where(ds => scopedIds.Contains(ds.OutletID) && ds.EntryDate >= start && ds.EntryDate <= end);
         if (outletId.HasValue)
         {
-            invoices = invoices.Where(p => p.OutletID == outletId.Value);
+            purchases = purchases.Where(p => p.OutletID == outletId.Value);
             dailies = dailies.Where(ds => ds.OutletID == outletId.Value);
         }
 
-        var purchaseByOutlet = await invoices.GroupBy(p => p.OutletID)
+        var purchaseByOutlet = await purchases.GroupBy(p => p.OutletID)
             .Select(g => new { OutletID = g.Key, Amount = g.Sum(p => p.Amount) })
             .ToDictionaryAsync(
                 x => x.OutletID,
                 x => x.Amount);
 
-        // Rows come only from daily sheets, so an outlet with invoices but no daily entries in the
+        // Rows come only from daily sheets, so an outlet with purchases but no daily entries in the
         // month is left out.
-        var items = await dailies.GroupBy(ds => new { ds.OutletID, ds.Outlet.OutletName })
+        var salesByOutlet = await dailies.GroupBy(ds => new { ds.OutletID, ds.Outlet.OutletName })
             .Select(g => new
             {
                 g.Key.OutletID, g.Key.OutletName,
-                W = g.Sum(ds => ds.WholeSaleAmount),
-                R = g.Sum(ds => ds.RetailSaleAmount),
-                P = g.Sum(ds => (ds.RetailSaleAmount + ds.WholeSaleAmount) - (ds.RetailSaleQty + ds.WholesaleQty) * ds.PurchaseRate)
+                Wholesale = g.Sum(ds => ds.WholeSaleAmount),
+                Retail = g.Sum(ds => ds.RetailSaleAmount),
+                GrossProfit = g.Sum(ds => (ds.RetailSaleAmount + ds.WholeSaleAmount) - (ds.RetailSaleQty + ds.WholesaleQty) * ds.PurchaseRate)
             })
             .ToListAsync();
 
@@ -66,14 +66,14 @@ public partial class ReportsController : Controller
         var closingValueByOutlet = latest.GroupBy(ds => ds.OutletID)
             .ToDictionary(g => g.Key, g => g.Sum(ds => ds.ClosingStock * ds.PurchaseRate));
 
-        var rows = items.Select(row => new MonthlyStatementRow
+        var rows = salesByOutlet.Select(row => new MonthlyStatementRow
             {
                 OutletName = row.OutletName,
                 TotalPurchaseAmt = purchaseByOutlet.GetValueOrDefault(row.OutletID, 0m),
-                TotalWholesaleAmt = row.W,
-                TotalRetailAmt = row.R,
+                TotalWholesaleAmt = row.Wholesale,
+                TotalRetailAmt = row.Retail,
                 ClosingStockValue = closingValueByOutlet.GetValueOrDefault(row.OutletID, 0m),
-                GrossProfit = row.P
+                GrossProfit = row.GrossProfit
             })
             .OrderBy(r => r.OutletName)
             .ToList();
