@@ -51,22 +51,19 @@ namespace Portal.Web.Controllers
 
             var outletId = currentUser.OutletID.Value;
 
-            var outletItems = await _db.OutletItems
+            ViewBag.Items = await _db.OutletItems
                 .Include(oi => oi.Item).ThenInclude(i => i.Brand)
                 .Where(oi => oi.OutletID == outletId)
                 .OrderBy(oi => oi.ItemPosition)
                 .Select(oi => new { ItemID = oi.ItemID, Name = oi.Item.Brand.BrandName + " " + oi.Item.BottleMl + "ml" })
                 .ToListAsync();
 
-            ViewBag.Items = outletItems;
-
-            var model = new PurchaseViewModel
+            return View(new PurchaseViewModel
             {
                 OutletID = outletId,
                 GroupID = currentUser.GroupID,
                 PurchaseDate = DateTime.Today
-            };
-            return View(model);
+            });
         }
     }
 }

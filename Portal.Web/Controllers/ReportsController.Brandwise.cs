@@ -85,13 +85,11 @@ public partial class ReportsController : Controller
         .OrderByDescending(r => r.GrandTotal)
         .ToList();
 
-        var vm = new BrandwiseReportViewModel
+        return View(new BrandwiseReportViewModel
         {
             DateFrom = dateFrom,
             DateTo = dateTo,
             Rows = rows
-        };
-
-        return View(vm);
+        });
     }
 }

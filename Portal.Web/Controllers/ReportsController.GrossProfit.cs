@@ -39,7 +39,7 @@ public partial class ReportsController : Controller
             .Select(g => new GrossProfitRow
             {
                 OutletName     = g.Key.OutletName,
-                TotalSalesAmt  = g.Sum(ds => (ds.RetailSaleAmount) + (ds.WholeSaleAmount)),
+                TotalSalesAmt  = g.Sum(ds => ds.RetailSaleAmount + ds.WholeSaleAmount),
                 TotalCost      = g.Sum(ds => (ds.RetailSaleQty + ds.WholesaleQty) * ds.PurchaseRate),
             })
             .OrderByDescending(r => r.TotalSalesAmt)
