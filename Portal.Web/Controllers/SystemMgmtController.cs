@@ -502,7 +502,7 @@ public class SystemMgmtController : Controller
                 return Forbid();
         }
 
-        var oi = await _db.OutletItems
+        var outletItems = await _db.OutletItems
             .Where(o => o.OutletID == outletId)
             .OrderBy(o => o.ItemPosition)
             .ToListAsync();
@@ -510,8 +510,8 @@ public class SystemMgmtController : Controller
         // Positions are found by sorted order rather than by ItemPosition value, and the rows are
         // numbered 1..n in that order before the swap, so gaps or duplicates in the stored numbers
         // do not matter. The neighbour is always the next or previous row in that order.
-        for (var i = 0; i < oi.Count; i++) { oi[i].ItemPosition = i + 1; oi[i].UpdatedAtUtc = DateTime.UtcNow; }
-        var idx = oi.FindIndex(i => i.ItemID == itemId);
+        for (var i = 0; i < outletItems.Count; i++) { outletItems[i].ItemPosition = i + 1; outletItems[i].UpdatedAtUtc = DateTime.UtcNow; }
+        var idx = outletItems.FindIndex(i => i.ItemID == itemId);
         // An item that is not listed for this outlet causes no change. This also covers an itemId
         // that belongs to another outlet.
         if (idx < 0) return RedirectToAction(nameof(ReorderItems), new { outletId });
@@ -521,12 +521,12 @@ public class SystemMgmtController : Controller
         var newIdx = direction == "up" ? idx - 1 : idx + 1;
         // Moving the first item up or the last item down leaves the order unchanged and simply
         // shows the list again.
-        if (newIdx < 0 || newIdx >= oi.Count) return RedirectToAction(nameof(ReorderItems), new { outletId });
+        if (newIdx < 0 || newIdx >= outletItems.Count) return RedirectToAction(nameof(ReorderItems), new { outletId });
 
         // Swap positions
-        var pos = oi[idx].ItemPosition;
-        oi[idx].ItemPosition    = oi[newIdx].ItemPosition;
-        oi[newIdx].ItemPosition = pos;
+        var pos = outletItems[idx].ItemPosition;
+        outletItems[idx].ItemPosition    = outletItems[newIdx].ItemPosition;
+        outletItems[newIdx].ItemPosition = pos;
         await _db.SaveChangesAsync();
 
         return RedirectToAction(nameof(ReorderItems), new { outletId });
